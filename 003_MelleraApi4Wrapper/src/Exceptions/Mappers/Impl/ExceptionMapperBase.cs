@@ -1,0 +1,21 @@
+using System.Net.Http;
+
+namespace Mellera.Api4.Wrapper.Exceptions.Mappers.Impl
+{
+    internal abstract class ExceptionMapperBase : IExceptionMapper
+    {
+        public abstract ApiException HttpStatusCodeToException(System.Net.HttpStatusCode statusCode, string reasonPhrase);
+
+        public ApiException HttpResponseMessageToException(HttpResponseMessage response)
+        {
+            return HttpStatusCodeToException(response.StatusCode, response.ReasonPhrase);
+        }
+
+        protected string GetErrorMessage(System.Net.HttpStatusCode statusCode, string reasonPhrase)
+        {
+            // Builds the same "HTTP-status: X Reason: Y" text for every mapper, so a NotFound with
+            // reason "Gone" reads "HTTP-status: NotFound Reason: Gone".
+            return $"HTTP-status: {statusCode.ToString()} Reason: {reasonPhrase}";
+        }
+    }
+}
