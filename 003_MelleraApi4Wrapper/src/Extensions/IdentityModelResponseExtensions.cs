@@ -10,18 +10,18 @@ namespace Mellera.Api4.Wrapper.Extensions
         /// <summary>
         /// Falls back to IdentityExceptionMapper when the caller supplies no mapper.
         /// </summary>
-        internal static void EnsureSuccess(this IdentityModel.Client.Response response)
+        internal static void EnsureSuccess(this IdentityModel.Client.ProtocolResponse response)
         {
             response.EnsureSuccess(new IdentityExceptionMapper());
         }
 
-        internal static void EnsureSuccess(this IdentityModel.Client.Response response,
+        internal static void EnsureSuccess(this IdentityModel.Client.ProtocolResponse response,
             HttpStatusCode acceptStatusCode)
         {
 
             response.EnsureSuccess(acceptStatusCode, new IdentityExceptionMapper());
         }
-        internal static void EnsureSuccess(this IdentityModel.Client.Response response, IExceptionMapper mapper)
+        internal static void EnsureSuccess(this IdentityModel.Client.ProtocolResponse response, IExceptionMapper mapper)
         {
             // Only IsError decides here; the HTTP status code plays no part.
             if (response.IsError)
@@ -30,12 +30,12 @@ namespace Mellera.Api4.Wrapper.Extensions
             }
         }
 
-        internal static void EnsureSuccess(this IdentityModel.Client.Response response, HttpStatusCode acceptStatusCode,
+        internal static void EnsureSuccess(this IdentityModel.Client.ProtocolResponse response, HttpStatusCode acceptStatusCode,
             IExceptionMapper mapper)
         {
             // An error reply whose status equals acceptStatusCode passes without throwing, so a
             // caller can treat that status as an expected outcome. Any other error still throws.
-            if (response.IsError && response.HttpStatusCode != acceptStatusCode)
+            if (response.IsError && response.HttpResponse?.StatusCode != acceptStatusCode)
             {
                 throw mapper.UserInfoResponseToException(response);
             }

@@ -40,6 +40,7 @@ namespace Mellera.Api4.Wrapper.Extensions
                 AccessToken = accessToken;
                 AccessTokenExpiresIn = accessTokenExpiresIn;
                 RefreshToken = refreshToken;
+                Issued = DateTime.Now;
             }
         }
     }

@@ -22,7 +22,7 @@ namespace Mellera.Api4.Wrapper.Services
 		/// Moves the item under parentId and renames it to name. The mode decides what happens when
 		/// the target name already exists.
 		/// </summary>
-		Task MovePathAsync(Guid id, Guid parentId, string name, MoveMode mode, CancellationToken cancellationToken = default);
+		Task MovePathAsync(Guid id, Guid parentId, string name, MoveMode mode = MoveMode.None, CancellationToken cancellationToken = default);
 		Task<SGPathFile> CreateFolderAsync(FolderMetadata metadata, CancellationToken cancellationToken = default);
 		Task<IEnumerable<SGFile>> GetFolderContent(Guid id, CancellationToken cancellationToken = default);
 		Task<IEnumerable<SGFile>> GetFolderContent(string path, CancellationToken cancellationToken = default);

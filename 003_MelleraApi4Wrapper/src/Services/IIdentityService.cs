@@ -17,5 +17,21 @@ namespace Mellera.Api4.Wrapper.Services
 		Task<ITokenContainer> ExchangeAuthorizationCodeForTokenAsync(string authorizationCode, string redirectUri, CancellationToken cancellationToken = default);
 		Task<IdentityToken> GetIdentityTokenAsync(string accessToken, CancellationToken cancellationToken = default);
 		Task RefreshAccessToken(CancellationToken cancellationToken = default);
+		/// <summary>
+		/// Signs in with user name and password and stores the token.
+		/// </summary>
+		Task AuthenticateAsync(string username, string password, CancellationToken cancellationToken = default);
+		/// <summary>
+		/// Exchanges the code from the authorize page and stores the token.
+		/// </summary>
+		Task AuthenticateAuthorizationCodeAsync(string authorizationCode, string redirectUri, CancellationToken cancellationToken = default);
+		/// <summary>
+		/// The user info of the stored token, or null when no token is stored.
+		/// </summary>
+		Task<IdentityToken> GetIdentityTokenAsync(CancellationToken cancellationToken = default);
+		/// <summary>
+		/// The stored access token, or null.
+		/// </summary>
+		Task<string> GetAccessTokenAsync(CancellationToken cancellationToken = default);
 	}
 }

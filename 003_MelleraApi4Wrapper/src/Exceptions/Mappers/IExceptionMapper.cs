@@ -12,5 +12,6 @@ namespace Mellera.Api4.Wrapper.Exceptions.Mappers
     {
 		ApiException HttpResponseMessageToException(HttpResponseMessage response);
 		ApiException HttpStatusCodeToException(HttpStatusCode statusCode, string reasonPhrase);
+		ApiException UserInfoResponseToException(IdentityModel.Client.ProtocolResponse response);
     }
 }

@@ -15,13 +15,13 @@ namespace Mellera.Api4.Wrapper.Services.Caching
     {
         private readonly IFilesService m_Inner;
         private readonly ICache<IEnumerable<SGFile>> m_FilesCache;
-        private readonly ICache<SGFile> m_FileCache;
+        private readonly ICache<SGPathFile> m_FileCache;
 
         /// <summary>
         /// All three dependencies are required; a null one throws ArgumentNullException naming that
         /// argument.
         /// </summary>
-        public CachingFilesService(IFilesService filesService, ICache<IEnumerable<SGFile>> FilesCache, ICache<SGFile> FileCache)
+        public CachingFilesService(IFilesService filesService, ICache<IEnumerable<SGFile>> FilesCache, ICache<SGPathFile> FileCache)
         {
             if (filesService == null)
             {
@@ -39,7 +39,7 @@ namespace Mellera.Api4.Wrapper.Services.Caching
             m_FilesCache = FilesCache;
             m_FileCache = FileCache;
         }
-        public async Task<SGFile> GetFileAsync(Guid id, CancellationToken cancelationToken)
+        public async Task<SGPathFile> GetFileAsync(Guid id, CancellationToken cancelationToken)
         {
            // Entries are keyed by the id's string form; the delegate asks the inner service for
            // the file when the cache needs a value.
@@ -49,7 +49,7 @@ namespace Mellera.Api4.Wrapper.Services.Caching
             });
         }
 
-        public async Task<SGFile> GetFileAsync(string path, CancellationToken cancelationToken)
+        public async Task<SGPathFile> GetFileAsync(string path, CancellationToken cancelationToken)
         {
             // The path is the key here, in the same cache as the id-keyed entries.
             return await m_FileCache.GetAsync(path, async () =>
@@ -79,10 +79,18 @@ namespace Mellera.Api4.Wrapper.Services.Caching
             await m_FileCache.RemoveAsync(id.ToString());
         }
 
-        public Task<SGFile> CreateFolderAsync(FolderMetadata metadata, CancellationToken cancelationToken = new CancellationToken())
+        public Task<SGPathFile> CreateFolderAsync(FolderMetadata metadata, CancellationToken cancelationToken = new CancellationToken())
         {
             // Creation is forwarded uncached.
             return m_Inner.CreateFolderAsync(metadata, cancelationToken);
+        }
+
+        public async Task<IEnumerable<SGFile>> GetFolderContent(Guid id, CancellationToken cancelationToken)
+        {
+            return await m_FilesCache.GetAsync(id.ToString(), async () =>
+            {
+                return await m_Inner.GetFolderContent(id, cancelationToken);
+            });
         }
 
         public async Task<IEnumerable<SGFile>> GetFolderContent(string path, CancellationToken cancelationToken)

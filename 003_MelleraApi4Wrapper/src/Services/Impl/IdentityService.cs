@@ -95,6 +95,55 @@ public class IdentityService : IIdentityService, IDisposable
     }
 
     /// <summary>
+    /// Sign in with user name and password (resource owner grant) and store the token.
+    /// </summary>
+    public async Task AuthenticateAsync(string username, string password, CancellationToken cancellationToken = default)
+    {
+        using (var client = new HttpClient(new DeviceNameMessageHandler(m_Options) { InnerHandler = new HttpClientHandler() }))
+        {
+            var tokenResponse = await client.RequestPasswordTokenAsync(new PasswordTokenRequest
+            {
+                Address = TokenEndpoint.AbsoluteUri,
+                ClientId = m_Client.Id,
+                ClientSecret = m_Client.Secret,
+                Scope = m_Client.Scope,
+                UserName = username,
+                Password = password
+            }, cancellationToken);
+
+            tokenResponse.EnsureSuccess();
+
+            await m_TokenStore.SaveAsync(tokenResponse.ToTokenContainer(), cancellationToken);
+        }
+    }
+
+    /// <summary>
+    /// Exchange the authorisation code and store the token.
+    /// </summary>
+    public async Task AuthenticateAuthorizationCodeAsync(string authorizationCode, string redirectUri, CancellationToken cancellationToken = default)
+    {
+        var token = await ExchangeAuthorizationCodeForTokenAsync(authorizationCode, redirectUri, cancellationToken);
+        await m_TokenStore.SaveAsync(token, cancellationToken);
+    }
+
+    /// <summary>
+    /// Get user info for the stored access token, or null when there is none.
+    /// </summary>
+    public async Task<IdentityToken> GetIdentityTokenAsync(CancellationToken cancellationToken = default)
+    {
+        var accessToken = await GetAccessTokenAsync(cancellationToken);
+        return accessToken == null ? null : await GetIdentityTokenAsync(accessToken, cancellationToken);
+    }
+
+    /// <summary>
+    /// The stored access token, or null.
+    /// </summary>
+    public async Task<string> GetAccessTokenAsync(CancellationToken cancellationToken = default)
+    {
+        return (await m_TokenStore.GetAsync(cancellationToken))?.AccessToken;
+    }
+
+    /// <summary>
     /// Get user info.
     /// </summary>
     /// <param name="accessToken">An OAuth2 token.</param>
@@ -151,6 +200,8 @@ public class IdentityService : IIdentityService, IDisposable
 
                 if (tokenResponse.Exception != null)
                     throw tokenResponse.Exception;
+
+                tokenResponse.EnsureSuccess();
 
                 await m_TokenStore.SaveAsync(tokenResponse.ToTokenContainer());
 

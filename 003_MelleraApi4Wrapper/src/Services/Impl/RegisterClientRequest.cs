@@ -1,5 +1,5 @@
 using System;
-using Newtonsoft.Json;
+using System.Text.Json.Serialization;
 
 namespace Mellera.Api4.Wrapper.Services.Impl
 {
@@ -8,10 +8,10 @@ namespace Mellera.Api4.Wrapper.Services.Impl
     /// </summary>
     internal class RegisterClientRequest
     {
-        [JsonProperty("id")]
+        [JsonPropertyName("id")]
         public Guid Id { get; set; }
 
-        [JsonProperty("name")]
+        [JsonPropertyName("name")]
         public string Name { get; set; }
     }
 }

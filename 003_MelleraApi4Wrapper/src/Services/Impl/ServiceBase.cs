@@ -210,7 +210,11 @@ public abstract class ServiceBase : IServiceBase, IDisposable
             await RefreshAccessToken(cancellationToken);
 
             resp.Dispose();
-            resp = await Client.SendAsync(request);
+            // A request message can be sent only once, so the retry sends a copy.
+            var retry = new HttpRequestMessage(request.Method, request.RequestUri) { Content = request.Content };
+            foreach (var header in request.Headers)
+                retry.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            resp = await Client.SendAsync(retry);
         }
         return resp;
     }

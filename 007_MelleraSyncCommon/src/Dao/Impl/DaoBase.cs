@@ -6,7 +6,6 @@ using System.Transactions;
 using Mellera.Sync.Common.Entities;
 using Mellera.Sync.Common.Helpers;
 using Mellera.Sync.Common.Utils;
-using Mellera.Api4.Wrapper.ExtensionMethods;
 using System.Linq.Expressions;
 using System.Data.Common;
 

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace Mellera.Api4.Wrapper.Entities
 {
-    public class ShareItem
+    public class SGFileShare
     {
         [JsonPropertyName("id")]
         public Guid Id { get; set; }

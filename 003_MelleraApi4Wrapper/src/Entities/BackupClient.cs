@@ -1,0 +1,13 @@
+using System;
+using System.Text.Json.Serialization;
+
+namespace Mellera.Api4.Wrapper.Entities
+{
+    public class BackupClient
+    {
+        [JsonPropertyName("id")]
+        public Guid Id { get; set; }
+        [JsonPropertyName("name")]
+        public string Name { get; set; }
+    }
+}

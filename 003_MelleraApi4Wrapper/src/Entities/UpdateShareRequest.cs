@@ -1,0 +1,6 @@
+namespace Mellera.Api4.Wrapper.Entities
+{
+    public class UpdateShareRequest : ShareRequest
+    {
+    }
+}
