@@ -683,7 +683,7 @@ namespace Mellera.Sync.BaseResources
 
         public static string MessageBox_MoveSyncFolderConflictCaption
         {
-            get { return GetString("MessageBox_MoveSyncFolderConflictMessage"); }
+            get { return GetString("MessageBox_MoveSyncFolderConflictCaption"); }
         }
 
         public static string MessageBox_MoveSyncFolderConflictMessage

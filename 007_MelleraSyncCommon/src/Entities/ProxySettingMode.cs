@@ -7,6 +7,11 @@ namespace Mellera.Sync.Common.Entities
     {
         NoProxy = 0,
         AutoDetect = 1,
-        Manual = 2
+        Manual = 2,
+        // The names the proxy screen and the proxy assembler use, joined to the members above.
+        None = NoProxy,
+        WindowsDefault = AutoDetect,
+        Custom = Manual,
+        PredefinedProxy = Manual
     }
 }

@@ -17,6 +17,19 @@ namespace Mellera.Sync.Common.Entities
         ExcludedDueToPolicy_FileSize,
         FileSystemPathLengthExceeded,
         MaximumFileSizeExceeded,
-        InvalidCharacters
+        InvalidCharacters,
+        // The names the sync engine records, joined to the members above of the same meaning.
+        UploadFailed = LocalProviderUnknownError,
+        UploadFailedPathTooLong = FileSystemPathLengthExceeded,
+        UploadFailedFileSize = ExcludedDueToPolicy_FileSize,
+        UploadFailedInvalidCharacters = InvalidCharacters,
+        DownloadFailed = RemoteProviderUnknownError,
+        DownloadFailedDuplicate = RemoteProviderDuplicateInRemoteMetaDataStore,
+        DownloadFailedAccessDenied = RemoteProviderAccessDenied,
+        DownloadFailedLocked = RemoteProviderLockedOnServer,
+        DownloadFailedWriteFileError = RemoteProviderCouldNotLoadLocalFile,
+        DownloadFailedPathTooLong = FileSystemPathLengthExceeded,
+        DownloadFailedMaximumFileSizeExceeded = MaximumFileSizeExceeded,
+        InvalidPath = LocalProviderFaildToNormalize
     }
 }
