@@ -57,9 +57,8 @@ namespace Mellera.Sync.ShellExtensions
                     Log("CanShowMenu() - File not in syncfolder");
                     return false;
                 }
-                // Ordinal, case-sensitive equality: the root typed with different letter case or a
-                // trailing separator differs here, so the menu still shows on the root itself.
-                if (syncFolderPath.Equals(selectedItem))//We are on the syncfolder and not on a subdir or file inside of the syncfolder.
+                // Letter case and a trailing separator do not make another path of the root.
+                if (string.Equals(syncFolderPath.TrimEnd('\\', '/'), selectedItem.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))//We are on the syncfolder and not on a subdir or file inside of the syncfolder.
                 {
                     Log("CanShowMenu() - Path is syncfolder");
                     return false;
@@ -135,10 +134,12 @@ namespace Mellera.Sync.ShellExtensions
             var syncFolderPaths = GetRegistryKey<string>(RegistryKey_OverlayRoot, RegistryValueName_LocalPath).Split(';');
             foreach (var syncPath in syncFolderPaths)
             {
-                // Plain prefix match with no separator check, so a sibling folder whose name
-                // starts with the sync path also counts as inside it. The first listed root that
-                // matches wins.
-                if (targetFile.StartsWith(syncPath, StringComparison.OrdinalIgnoreCase))
+                // The path must be the root or continue after it with a separator, so a sibling
+                // folder whose name starts with the sync path is not inside it. The first listed
+                // root that matches wins.
+                var root = syncPath.TrimEnd('\\', '/');
+                if (targetFile.StartsWith(root, StringComparison.OrdinalIgnoreCase)
+                    && (targetFile.Length == root.Length || targetFile[root.Length] == '\\' || targetFile[root.Length] == '/'))
                     return syncPath;
             }
 
