@@ -13,7 +13,7 @@ namespace Mellera.OverlayDatabase
     {
         string m_Path;
         SQLiteConnection m_Connection;
-        static bool IsVerified;
+        bool IsVerified;
 
         public DataManager(string path)
         {
@@ -35,8 +35,6 @@ namespace Mellera.OverlayDatabase
             m_Connection = new SQLiteConnection(string.Format("Data Source={0}", m_Path));
             m_Connection.Open();
 
-            // The verified flag is static, so after one instance finds the table, later instances
-            // skip the check even for a different file.
             if (!VerifyTable())
             {
                 CreateTables();

@@ -246,16 +246,16 @@ namespace Mellera.Sync
                         var name = Path.GetFileName(entry);
 
                         // Exclusion is checked before the synced list, so an excluded entry is
-                        // stored as Blacklisted even when it also appears in message.Paths. An
+                        // stored as Ignored even when it also appears in message.Paths. An
                         // entry that matches neither check gets no row at all.
                         if (PatternMatcher.HasPath(message.SyncSetting.ExcludedFolders, path)
                             || PatternMatcher.StrictMatchPattern(message.SyncSetting.ExcludedFiles, name))
                         {
-                            this.m_DataManager.Add(syncSetting, entry, (int)OverlayStatus.Blacklisted);
+                            this.m_DataManager.Add(syncSetting, entry, (int)OverlayStatus.Ignored);
                         }
                         else if (message.Paths.Contains(path))
                         {
-                            this.m_DataManager.Add(syncSetting, entry, (int)OverlayStatus.Synced);
+                            this.m_DataManager.Add(syncSetting, entry, (int)OverlayStatus.Nornal);
                         }
                     }
 

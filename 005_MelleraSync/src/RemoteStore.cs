@@ -279,7 +279,7 @@ namespace Mellera.Sync
 
                 m_ChangedDirectories.Add(fromFolderParentRid);
             }
-            catch (ApiException e) when (e.StatusCode == StatusCode.PathNotFound)
+            catch (ApiException e) when (e.StatusCode == StatusCode.FileNotFound)
             {
             }
 
@@ -371,6 +371,7 @@ namespace Mellera.Sync
             {
                 dest.Write(buffer, 0, count);
                 bytesToRead -= count;
+                UploadThrottling.Instance.Throttle(count);
             }
 
             // Rewinds dest so the upload reads the chunk from its first byte; without it the chunk

@@ -120,7 +120,8 @@ namespace Mellera.Sync
         }
 
         /// <summary>
-        /// Runs one download-direction session. The finally block always disposes the providers,
+        /// Runs one two-way session: server changes are downloaded first, then local changes are
+        /// uploaded. The finally block always disposes the providers,
         /// stores the collected events, signals Abort, and raises SyncEnded, even after errors.
         /// </summary>
         private void DoSync(ISyncSetting syncSetting)
@@ -173,7 +174,7 @@ namespace Mellera.Sync
 
                 m_Orchestrator = new SyncOrchestrator();
                 m_Orchestrator.StateChanged += new EventHandler<SyncOrchestratorStateChangedEventArgs>(Orchestrator_StateChanged);
-                m_Orchestrator.Direction = SyncDirectionOrder.Download;
+                m_Orchestrator.Direction = SyncDirectionOrder.DownloadAndUpload;
                 m_Orchestrator.LocalProvider = localProvider;
                 m_Orchestrator.RemoteProvider = remoteProvider;
 
@@ -442,16 +443,11 @@ namespace Mellera.Sync
             {
                 DoSync();
 
-                if (m_SyncPending)
+                // A request that came during the session starts the next one, unless the
+                // engine is being aborted or disposed.
+                if (m_SyncPending && !m_SyncAborted && !Disposed)
                 {
-                    // m_Orchestrator is always null after DoSync returns, so this condition is
-                    // never true and pending requests are dropped here.
-                    if (m_Orchestrator != null && (m_Orchestrator.State != SyncOrchestratorState.DownloadingAndUploading &&
-                        m_Orchestrator.State != SyncOrchestratorState.Canceling))
-                    {
-                        m_Timer.Enabled = true;
-                    }
-                    m_SyncPending = false;
+                    m_Timer.Enabled = true;
                 }
             }
         }
@@ -695,7 +691,17 @@ namespace Mellera.Sync
                                 // The \\?\ prefix lets the Win32 CopyFile accept paths longer than
                                 // MAX_PATH; with bFailIfExists false an existing target would be
                                 // overwritten.
-                                var succeeded = CopyFile(CreateUnicodePath(destinationFilePath), CreateUnicodePath(targetPath), false);
+                                bool succeeded;
+                                try
+                                {
+                                    succeeded = CopyFile(CreateUnicodePath(destinationFilePath), CreateUnicodePath(targetPath), false);
+                                }
+                                catch (Exception ex) when (ex is EntryPointNotFoundException || ex is DllNotFoundException)
+                                {
+                                    // Without kernel32 (Mono) the managed copy does the same.
+                                    File.Copy(destinationFilePath, targetPath, true);
+                                    succeeded = true;
+                                }
                                 // If the copy fails, SaveConflict keeps the local file instead of
                                 // letting the source overwrite it without a backup.
                                 if (!succeeded)

@@ -504,7 +504,7 @@ namespace Mellera.Sync
             {
                 // Idle transitions are never published here; SyncEnded decides when the overall
                 // state ends.
-                if (e.NewState == Enumerators.SyncState.Idle)
+                if (e.NewState == Enumerators.SyncState.Ready)
                 {
                     return;
                 }

@@ -156,11 +156,11 @@ namespace Mellera.Sync
             var computerId = Guid.NewGuid();
             using (var tx = new TransactionScope())
             {
-                var homeFavouriteName = ResourceHelper.Explorer_FavouriteName_Home;
-                var teamFavouriteName = ResourceHelper.Explorer_FavouriteName_Team;
+                var homeFavouriteName = BaseResources.ResourceHelper.Explorer_FavouriteName_Home;
+                var teamFavouriteName = BaseResources.ResourceHelper.Explorer_FavouriteName_Team;
 
-                var visualHomeSyncFolderName = ResourceHelper.Explorer_SyncFolderName_Home;
-                var visualTeamSyncFolderName = ResourceHelper.Explorer_SyncFolderName_Team;
+                var visualHomeSyncFolderName = BaseResources.ResourceHelper.Explorer_SyncFolderName_Home;
+                var visualTeamSyncFolderName = BaseResources.ResourceHelper.Explorer_SyncFolderName_Team;
 
                 var diskHomeFolder = ConfigurationHelper.HomeSyncFolderNameOnDisk;
                 var diskTeamFolder = ConfigurationHelper.TeamSyncFolderNameOnDisk;
@@ -170,7 +170,7 @@ namespace Mellera.Sync
 
                 var accInfo = await m_SyncClientsService.GetInfoAsync(default(System.Threading.CancellationToken));
                 var rootFolders = await m_SettingsService.GetRootFoldersAsync(default(System.Threading.CancellationToken));
-                var homeRootFolderId = rootFolders.Single(r => r.RootFolderType == RootFolderType.Private).Id;
+                var homeRootFolderId = rootFolders.Single(r => r.RootFolderType == RootFolderType.Files).Id;
 
                 m_SyncFolderDao.Save(Guid.NewGuid(), Guid.NewGuid(), homeRootFolderId, homeFolderFullPath, false);
 
@@ -180,7 +180,7 @@ namespace Mellera.Sync
                 // asked for it.
                 if (accInfo.HasTeamSync && createCommon)
                 {
-                    var teamRootFolderId = rootFolders.Single(r => r.RootFolderType == RootFolderType.Shared).Id;
+                    var teamRootFolderId = rootFolders.Single(r => r.RootFolderType == RootFolderType.Common).Id;
                     m_SyncFolderDao.Save(Guid.NewGuid(), Guid.NewGuid(), teamRootFolderId, teamFolderFullPath, true);
                     ApplicationHelper.CreateExplorerShortcut(teamFolderFullPath, visualTeamSyncFolderName, teamFavouriteName, true);
                 }
@@ -240,14 +240,14 @@ namespace Mellera.Sync
 
                         this.MoveOrCopySyncFolder(syncFolder, toPath);
 
-                        ApplicationHelper.CreateExplorerShortcut(toPath, ResourceHelper.Explorer_SyncFolderName_Team, ResourceHelper.Explorer_FavouriteName_Team, true);
+                        ApplicationHelper.CreateExplorerShortcut(toPath, BaseResources.ResourceHelper.Explorer_SyncFolderName_Team, BaseResources.ResourceHelper.Explorer_FavouriteName_Team, true);
                     }
                     else
                     {
                         toPath = Path.Combine(toPath, ConfigurationHelper.HomeSyncFolderNameOnDisk);
                         this.MoveOrCopySyncFolder(syncFolder, toPath);
 
-                        ApplicationHelper.CreateExplorerShortcut(toPath, ResourceHelper.Explorer_SyncFolderName_Home, ResourceHelper.Explorer_FavouriteName_Home, false);
+                        ApplicationHelper.CreateExplorerShortcut(toPath, BaseResources.ResourceHelper.Explorer_SyncFolderName_Home, BaseResources.ResourceHelper.Explorer_FavouriteName_Home, false);
                     }
                 }
                 catch (UnSuccessfulSyncFolderDeleteInMoveSyncFolderOperationException e)
@@ -522,8 +522,8 @@ namespace Mellera.Sync
 
         /// <summary>
         /// A client limit of zero or less means unset, and so does one at or above the server
-        /// limit. In both cases the server value is returned as it stands. Otherwise KB/s become
-        /// bytes/s: a client limit of 300 under a server limit of 1000 gives 300000.
+        /// limit. In both cases the server limit is used. KB/s become bytes/s: a client limit of
+        /// 300 under a server limit of 1000 gives 300000.
         /// </summary>
         private int GetUploadLimit()
         {
@@ -532,7 +532,7 @@ namespace Mellera.Sync
 
             if (clientLimit <= 0 || clientLimit >= serverUploadLimit)
             {
-                return (int)serverUploadLimit;
+                return (int)serverUploadLimit * 1000;
             }
 
             //Limit is presendted in KB in both server client policy and in gui to user. (KBytes/s)
@@ -704,23 +704,25 @@ namespace Mellera.Sync
         }
 
         /// <summary>
-        /// Recreates the Explorer shortcut on every start, so a removed shortcut comes back.
+        /// Recreates the Explorer shortcut on every start, so a removed shortcut comes back. A
+        /// missing local folder (new, or removed) is created empty and synced from scratch.
         /// </summary>
         private void ValidateOrRepairLocalFolder(ISyncFolder syncFolder)
         {
             if (!Directory.Exists(syncFolder.LocalPath))
             {
                 syncFolder.DeleteMetadataFiles();
+                Directory.CreateDirectory(syncFolder.LocalPath);
             }
 
             if (syncFolder.IsTeam)
             {
-                ApplicationHelper.CreateExplorerShortcut(syncFolder.LocalPath, ResourceHelper.Explorer_SyncFolderName_Team, ResourceHelper.Explorer_FavouriteName_Team, true);
+                ApplicationHelper.CreateExplorerShortcut(syncFolder.LocalPath, BaseResources.ResourceHelper.Explorer_SyncFolderName_Team, BaseResources.ResourceHelper.Explorer_FavouriteName_Team, true);
             }
 
             else
             {
-                ApplicationHelper.CreateExplorerShortcut(syncFolder.LocalPath, ResourceHelper.Explorer_SyncFolderName_Home, ResourceHelper.Explorer_FavouriteName_Home, false);
+                ApplicationHelper.CreateExplorerShortcut(syncFolder.LocalPath, BaseResources.ResourceHelper.Explorer_SyncFolderName_Home, BaseResources.ResourceHelper.Explorer_FavouriteName_Home, false);
             }
         }
 

@@ -7,23 +7,23 @@ namespace Mellera.Sync.Tests.OverlayDatabase
 {
     public class DataManagerTests : IDisposable
     {
-        // DataManager remembers a verified table for the whole process, so every test uses one file.
-        static readonly string DbPath = Path.Combine(Path.GetTempPath(), "mellera-overlay-tests-" + Guid.NewGuid() + ".db");
+        readonly string DbPath = Path.Combine(Path.GetTempPath(), "mellera-overlay-tests-" + Guid.NewGuid() + ".db");
 
         readonly string m_Dir = Path.Combine(Path.GetTempPath(), "mellera-overlay-" + Guid.NewGuid());
-        readonly DataManager m_Db = new DataManager(DbPath);
+        readonly DataManager m_Db;
 
         public DataManagerTests()
         {
             Directory.CreateDirectory(m_Dir);
+            m_Db = new DataManager(DbPath);
             m_Db.Open();
-            m_Db.Remove();
         }
 
         public void Dispose()
         {
             m_Db.Close();
             Directory.Delete(m_Dir, true);
+            File.Delete(DbPath);
         }
 
         string NewFile(string name)
