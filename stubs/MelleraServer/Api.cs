@@ -176,8 +176,13 @@ static class Api
         });
         v4.MapGet(route + "/{id:guid}", (Store s, Guid id) => ClientJson(GetClient(clients(s), id)));
         v4.MapPost(route, (Store s, Device d) => ClientJson(Store.Register(clients(s), licences(s), d)));
-        v4.MapDelete(route + "/{id:guid}", (Store s, Guid id) =>
-            clients(s).Remove(id) ? Results.NoContent() : throw new ApiError(404, "Not Found"));
+        v4.MapDelete(route + "/{id:guid}", (Store s, SyncEventHub hub, Guid id) =>
+        {
+            // The space's sync clients hear of it through the hub; each checks whether the id is its own.
+            if (route == "sync/clients")
+                hub.OnUnlink(s.SpaceId, id);
+            return clients(s).Remove(id) ? Results.NoContent() : throw new ApiError(404, "Not Found");
+        });
     }
 
     /// <summary>An unfinished upload: 204 and the Range held so far ("*" for nothing yet).</summary>

@@ -1,5 +1,6 @@
 // Stands in for the Mellera web service the program talks to: the sign-in service (Identity.cs) and the REST API
-// (Api.cs), both answering from one account kept in memory (Store.cs), plus test-only routes under /stub/.
+// (Api.cs), both answering from one account kept in memory (Store.cs), the SignalR hub of the sync clients (Hub.cs),
+// plus test-only routes under /stub/.
 // Start: dotnet run --project stubs/MelleraServer -- --urls http://127.0.0.1:5080 [--user NAME] [--password PW] [--quota BYTES]
 using MelleraServer;
 using Microsoft.AspNetCore.Http.Features;
@@ -13,10 +14,11 @@ builder.Services.ConfigureHttpJsonOptions(o =>
     o.SerializerOptions.IncludeFields = true;
 });
 builder.Services.AddSingleton<Store>();
+builder.Services.AddSingleton<SyncEventHub>();
 var app = builder.Build();
 
 // Requests on the store run one at a time; v4/ needs a live access token; an ApiError becomes its status and
-// reason phrase (the client's exception mappers read the phrase).
+// reason phrase (the client's exception mappers read the phrase). The hub's long-running requests stay outside.
 var store = app.Services.GetRequiredService<Store>();
 var gate = new SemaphoreSlim(1, 1);
 app.Use(async (ctx, next) =>
@@ -47,11 +49,15 @@ app.Use(async (ctx, next) =>
 
 app.MapIdentity();
 app.MapApi();
+app.MapUpdate();
+app.Services.GetRequiredService<SyncEventHub>().Map(app);
 
-// Test-only: pay the subscription (or make it an ended trial again), and let every access token run out.
-app.MapPost("/stub/subscription", (Store s, bool paid) =>
+// Test-only: pay the subscription (or make it an ended trial again), which changes the space, and let every
+// access token run out.
+app.MapPost("/stub/subscription", (Store s, SyncEventHub hub, bool paid) =>
 {
     s.Paid = paid;
+    hub.OnSpaceChanged(s.SpaceId);
     s.Expires = paid ? DateTime.UtcNow.Date.AddYears(1) : DateTime.UtcNow.Date.AddDays(-1);
     return Results.NoContent();
 });
