@@ -17,7 +17,6 @@ using Mellera.Sync.Common.Dao.Impl;
 using Mellera.Sync.Common.Dto;
 using Mellera.Sync.Common.Entities;
 using Mellera.Sync.Common.Helpers;
-using Mellera.Sync.Common.Interfaces;
 using Mellera.Sync.Common.Ioc;
 using Mellera.Sync.Common.Utils;
 using Mellera.Sync.Interfaces;

@@ -353,21 +353,16 @@ namespace Mellera.Sync.UI
 
                     switch (syncEngineException.StatusCode)
                     {
-                        case Sync.Exceptions.StatusCode.Unknown:
-                        case Sync.Exceptions.StatusCode.ServerCantBeReached:
-                        case Sync.Exceptions.StatusCode.InternalServerError:
-                        case Sync.Exceptions.StatusCode.Cancelled:
-                        case Sync.Exceptions.StatusCode.NodeLocked:
+                        case Sync.Exceptions.StatusCode.Unhandled:
+                        case Sync.Exceptions.StatusCode.ConnectionError:
                         // Transient or expected states are ignored so that repeated retries show
                         // no dialogs.
-                        case Sync.Exceptions.StatusCode.OperationAborted:
+                        case Sync.Exceptions.StatusCode.InternalServerError:
                             {
 
                                 break;
                             }
-                        case Sync.Exceptions.StatusCode.InvalidRefreshToken:
-                        case Sync.Exceptions.StatusCode.InvalidToken:
-                        case Sync.Exceptions.StatusCode.NotSignedIn:
+                        case Sync.Exceptions.StatusCode.Unauthorized:
                             {
                                 try
                                 {
@@ -396,7 +391,7 @@ namespace Mellera.Sync.UI
 
                                 break;
                             }
-                        case Sync.Exceptions.StatusCode.NotEnoughSpace:
+                        case Sync.Exceptions.StatusCode.InsufficientStorage:
                             {
                                 // On a trial the storage shortage is reported by the balloon
                                 // notices, not by this dialog.
@@ -419,19 +414,15 @@ namespace Mellera.Sync.UI
 
                     switch (apiException.StatusCode)
                     {
-                        case Api4.Wrapper.Exceptions.StatusCode.ServerCantBeReached:
+                        case Api4.Wrapper.Exceptions.StatusCode.ConnectionError:
                         case Api4.Wrapper.Exceptions.StatusCode.InternalServerError:
-                        case Api4.Wrapper.Exceptions.StatusCode.RootFolderNotFound:
-                        case Api4.Wrapper.Exceptions.StatusCode.ParentNodeNotFound:
-                        case Api4.Wrapper.Exceptions.StatusCode.NodeLocked:
-                        case Api4.Wrapper.Exceptions.StatusCode.NodeNotLocked:
+                        case Api4.Wrapper.Exceptions.StatusCode.FileNotFound:
+                        case Api4.Wrapper.Exceptions.StatusCode.FileLocked:
                             {
 
                                 break;
                             }
                         case Api4.Wrapper.Exceptions.StatusCode.Unauthorized:
-                        case Api4.Wrapper.Exceptions.StatusCode.InvalidToken:
-                        case Api4.Wrapper.Exceptions.StatusCode.LoginRequired:
                             {
                                 try
                                 {

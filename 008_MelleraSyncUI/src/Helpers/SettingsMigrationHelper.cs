@@ -24,11 +24,11 @@ namespace Mellera.Sync.UI.Helpers
         private ISettingsService m_SettingsService;
         private ITokenStore m_TokenStore;
         private ISyncFolderDao m_SyncFolderDao;
-        private Client m_Client;
+        private Mellera.Sync.Common.Utils.Client m_Client;
         private ServiceOptions m_ServiceOptions;
         private IIdentityService m_IdentityService;
 
-        public SettingsMigrationHelper(IIdentityService identityService, IUsersService usersService, ISettingsService settingsService, ITokenStore tokenStore, ISyncFolderDao syncFolderDao, Client client, ServiceOptions serviceOptions)
+        public SettingsMigrationHelper(IIdentityService identityService, IUsersService usersService, ISettingsService settingsService, ITokenStore tokenStore, ISyncFolderDao syncFolderDao, Mellera.Sync.Common.Utils.Client client, ServiceOptions serviceOptions)
         {
             m_IdentityService = identityService;
             m_UserService = usersService;
@@ -106,11 +106,11 @@ namespace Mellera.Sync.UI.Helpers
                 {
                     // Single throws unless the server returns exactly one Team root. The Storage
                     // lookup below has the same rule.
-                    correctedRootId = rootFolders.Single(r => r.RootFolderType == RootFolderType.Team).Id;
+                    correctedRootId = rootFolders.Single(r => r.RootFolderType == RootFolderType.Common).Id;
                 }
                 else
                 {
-                    correctedRootId = rootFolders.Single(r => r.RootFolderType == RootFolderType.Storage).Id;
+                    correctedRootId = rootFolders.Single(r => r.RootFolderType == RootFolderType.Files).Id;
                 }
                 
                 syncFolder.RootFolderId = correctedRootId;

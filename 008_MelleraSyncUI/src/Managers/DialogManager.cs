@@ -192,9 +192,8 @@ namespace Mellera.Sync.UI.Managers
 
         public void ShowNoLicenseDialog(Window owner)
         {
-            // This checks the login field, not the no-licence field, so the dialog is skipped
-            // while a sign-in window is open.
-            if(m_LoginInstance == null)
+            // A second call while the dialog is open does nothing.
+            if(m_NoLicenseInstance == null)
             {
                 var dialog = Container.Instance.Resolve<NoLicense>();
 
@@ -305,16 +304,16 @@ namespace Mellera.Sync.UI.Managers
                 case Api4.Wrapper.Exceptions.StatusCode.InsufficientStorage:
                     message = ResourceHelper.ErrorMsg_General_InsufficientStorage_Message;
                     break;
-                case Api4.Wrapper.Exceptions.StatusCode.OutOfLicense:
+                case Api4.Wrapper.Exceptions.StatusCode.OutOfSyncLicense:
                     message = ResourceHelper.ErrorMsg_General_OutOfLicense_Message;
                     break;
-                case Api4.Wrapper.Exceptions.StatusCode.LicenseNotFound:
+                case Api4.Wrapper.Exceptions.StatusCode.InvalidSyncLicense:
                     message = ResourceHelper.ErrorMsg_General_LicenseNotFound_Message;
                     break;
-                case Api4.Wrapper.Exceptions.StatusCode.DuplicateClientNameAdded:
+                case Api4.Wrapper.Exceptions.StatusCode.DuplicateSyncClientName:
                     message = ResourceHelper.ErrorMsg_General_DuplicateClientName_Message;
                     break;
-                case Api4.Wrapper.Exceptions.StatusCode.MissingProduct:
+                case Api4.Wrapper.Exceptions.StatusCode.MissingSyncProduct:
                     message = ResourceHelper.ErrorMsg_General_MissingProduct_Message;
                     break;
                 case Api4.Wrapper.Exceptions.StatusCode.LockedDueToPayment:
@@ -335,7 +334,7 @@ namespace Mellera.Sync.UI.Managers
         }
 
         /// <summary>
-        /// Maps sync-engine status codes to user messages. ClientError is shown as a connection
+        /// Maps sync-engine status codes to user messages. ConnectionError is shown as a connection
         /// problem. Codes not listed get the general text.
         /// </summary>
         private void ShowErrorMessage(Window owner, SyncEngineException exception)
@@ -343,7 +342,7 @@ namespace Mellera.Sync.UI.Managers
             String message;
             switch (exception.StatusCode)
             {
-                case Sync.Exceptions.StatusCode.ClientError:
+                case Sync.Exceptions.StatusCode.ConnectionError:
                     message = ResourceHelper.ErrorMsg_General_ConnectionError_Message;
                     break;
                 case Sync.Exceptions.StatusCode.Unauthorized:
@@ -358,7 +357,7 @@ namespace Mellera.Sync.UI.Managers
                 case Sync.Exceptions.StatusCode.ServiceUnavailable:
                     message = ResourceHelper.ErrorMsg_General_ServiceUnavailable_Message;
                     break;
-                case Sync.Exceptions.StatusCode.InsufficentStorage:
+                case Sync.Exceptions.StatusCode.InsufficientStorage:
                     message = ResourceHelper.ApplicationStateText_InsufficientStorage;
                     break;
                 case Sync.Exceptions.StatusCode.OutOfLicense:
@@ -367,14 +366,14 @@ namespace Mellera.Sync.UI.Managers
                 case Sync.Exceptions.StatusCode.LicenseNotFound:
                     message = ResourceHelper.ErrorMsg_General_LicenseNotFound_Message;
                     break;
-                case Sync.Exceptions.StatusCode.DuplicateClientNameAdded:
+                case Sync.Exceptions.StatusCode.DuplicateClientName:
                     message = ResourceHelper.ErrorMsg_General_DuplicateClientName_Message;
                     break;
                 case Sync.Exceptions.StatusCode.MissingProduct:
                     message = ResourceHelper.ErrorMsg_General_MissingProduct_Message;
                     break;
                 case Sync.Exceptions.StatusCode.InternalServerError:
-                    message = ResourceHelper.ErrorMsg_General_ProxyAuthenticationRequired_Message;
+                    message = ResourceHelper.ErrorMsg_General_InternalServerError_Message;
                     break;
                 case Sync.Exceptions.StatusCode.LockedDueToPayment:
                     message = ResourceHelper.ErrorMsg_General_LockedDueToPayment_Message;
@@ -382,7 +381,7 @@ namespace Mellera.Sync.UI.Managers
                 case Sync.Exceptions.StatusCode.AccountHasExpired:
                     message = ResourceHelper.ErrorMsg_General_AccountHasExpired_Message;
                     break;
-                case Sync.Exceptions.StatusCode.Constraint:
+                case Sync.Exceptions.StatusCode.ConstraintError:
                     message = ResourceHelper.ErrorMsg_General_ConstraintError_Message;
                     break;
                 default:

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Mellera.Sync.Common.BaseClasses;
 using Mellera.Sync.Common.Ioc;
-using Mellera.Sync.Properties;
 using Mellera.Sync.UI.Managers;
 using Mellera.Sync.UI.ViewModels;
 using Mellera.Sync.UI.Utils;

@@ -162,9 +162,13 @@ namespace Mellera.Sync.UI.ViewModels
             }    
         }
 
+        /// <summary>
+        /// Reads the folders again, for example after one was moved.
+        /// </summary>
         internal void RefreshSyncFolders()
         {
-            
+            HomeSyncFolder = m_SyncManager.GetHomeSyncFolder();
+            TeamSyncFolder = m_SyncManager.GetTeamSyncFolder();
         }
         #endregion
 

@@ -38,7 +38,7 @@ namespace Mellera.Sync.UI.ViewModels
         /// Failed items load before history; if the first load throws, the second is skipped and a
         /// single error is reported.
         /// </summary>
-        public async Task LoadViewModelData(CancellationToken cancellationToken)
+        public async Task LoadViewModelData(CancellationToken cancellationToken = default(CancellationToken))
         {
             try
             {

@@ -99,8 +99,8 @@ namespace Mellera.Sync.UI.ViewModels
 
         private async Task<RootFolder> GetRootFolder(bool isTeam)
         {
-            var type = isTeam? RootFolderType.Shared: RootFolderType.Storage;
-            RootFolder[] rootFolders = await m_SettingsService.GetRootFoldersAsync();
+            var type = isTeam? RootFolderType.Common: RootFolderType.Files;
+            RootFolder[] rootFolders = (await m_SettingsService.GetRootFoldersAsync()).ToArray();
             // Single throws when there is no root folder of the type, or more than one.
             return rootFolders.Single((f) => f.RootFolderType == type);
         }

@@ -1,4 +1,4 @@
-using Sync.BaseResources;
+using Mellera.Sync.BaseResources;
 using Mellera.Sync.Common.BaseClasses;
 using Mellera.Sync.Common.Helpers;
 using Mellera.Sync.Common.Logging;

@@ -481,7 +481,7 @@ namespace Mellera.Sync.UI.ViewModels
         private async System.Threading.Tasks.Task<SGFileShare> ShareFileAsync(string path)
         {
             var syncFolder = SyncFolderHelper.GetSyncFolderFromFilePath(path);
-            var syncFolderType = (syncFolder.IsTeam) ? RootFolderType.Team : RootFolderType.Personal;
+            var syncFolderType = (syncFolder.IsTeam) ? RootFolderType.Common : RootFolderType.Files;
             // Removing the sync-folder prefix leaves a path that starts with a separator. Example:
             // C:\Sync\docs\a.txt under C:\Sync becomes /docs/a.txt, which is appended to the root
             // path.

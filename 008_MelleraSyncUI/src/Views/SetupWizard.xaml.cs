@@ -67,7 +67,7 @@ namespace Mellera.Sync.UI.Views
 
                 // A missing license gets its own dialog. If that dialog fails, the user still sees
                 // the original exception through the general error message.
-                if (exception is ApiException && ((ApiException)exception).StatusCode == StatusCode.NoLicense)
+                if (exception is ApiException && ((ApiException)exception).StatusCode == Api4.Wrapper.Exceptions.StatusCode.OutOfSyncLicense)
                 {
                     try
                     {
@@ -111,6 +111,18 @@ namespace Mellera.Sync.UI.Views
             // DialogResult true is the only signal Window_Closed uses to keep the account linked.
             DialogResult = true;
             Close();
+        }
+
+        private void BrowseButton_Click(object sender, RoutedEventArgs e)
+        {
+            using (var dialog = new System.Windows.Forms.FolderBrowserDialog())
+            {
+                dialog.SelectedPath = ViewModel.SyncFolderLocationViewModel.SyncFolderLocation;
+                if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                {
+                    ViewModel.SyncFolderLocationViewModel.SyncFolderLocation = dialog.SelectedPath;
+                }
+            }
         }
 
         private void Window_Closing(object sender, CancelEventArgs e)

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Mellera.Sync.UI.ViewModels;
-using Mellera.Sync.UI.Controls;
 
 namespace Mellera.Sync.UI.UserControls.SetupWizard
 {
@@ -12,7 +11,7 @@ namespace Mellera.Sync.UI.UserControls.SetupWizard
         /// </summary>
         private static int m_GroupNameCounter;
         //------------------------------
-        private SelectiveSyncViewModel ViewModel{ get { return (SelectiveSyncViewModel)DataContext; } }
+        private ViewModels.SetupWizard.SelectiveSyncViewModel ViewModel{ get { return (ViewModels.SetupWizard.SelectiveSyncViewModel)DataContext; } }
 
         public WizardStepSelectiveSync()
         {
