@@ -153,7 +153,7 @@ namespace Mellera.Sync
             catch (Exception e)
             {
                 logger.Warn(string.Format("Could not load \"{0}\" from the server", customMetadata.RelativePath), e);
-                SyncEventItems?.Add(new SyncEventItem(fullPath, SyncEventType.DownloadFailed, m_SyncSetting.RootFolderId));
+                SyncEventItems?.Add(new SyncEngine.SyncEventItem(fullPath, SyncEventType.DownloadFailed, m_SyncSetting.RootFolderId));
                 recoverableErrorReportingContext.RecordRecoverableErrorForChange(new RecoverableErrorData(e));
                 return null;
             }
@@ -348,22 +348,6 @@ namespace Mellera.Sync
             {
                 Container.Instance.Release(m_RemoteStore);
             }
-        }
-
-        private class SyncEventItem : ISyncEventItem
-        {
-            public SyncEventItem(string fullPath, SyncEventType type, Guid rootFolderId)
-            {
-                FullPath = fullPath;
-                Type = type;
-                RootFolderId = rootFolderId;
-            }
-
-            public int Id { get; }
-            public string FullPath { get; }
-            public SyncEventType Type { get; }
-            public Guid RootFolderId { get; }
-            public DateTime Time { get; } = DateTime.Now;
         }
     }
 }

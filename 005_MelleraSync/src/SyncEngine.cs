@@ -788,7 +788,7 @@ namespace Mellera.Sync
             }
         }
 
-        private class SyncEventItem : ISyncEventItem
+        internal class SyncEventItem : ISyncEventItem
         {
             public SyncEventItem(string fullPath, SyncEventType type, Guid rootFolderId)
             {
