@@ -9,7 +9,6 @@ using Mellera.Api4.Wrapper.Entities;
 using Mellera.Api4.Wrapper.Services;
 using Mellera.Sync.Common.Helpers;
 using Mellera.Sync.Interfaces;
-using Mellera.Sync.Logging;
 using Mellera.Sync.Messaging;
 using Mellera.Sync.Messaging.Messages;
 

@@ -11,7 +11,6 @@ using Mellera.Sync.Events;
 using Mellera.Sync.Exceptions;
 using Mellera.Sync.Helpers;
 using Mellera.Sync.Models;
-using Mellera.Sync.Properties;
 using System;
 using System.Collections.Generic;
 using System.IO;
