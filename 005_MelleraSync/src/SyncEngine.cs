@@ -576,7 +576,7 @@ namespace Mellera.Sync
                     fileSize = e.NewFileSize;
                     break;
                 case ItemChangeType.Update:
-                    fileSize = e.CurrentFileSize;
+                    fileSize = e.NewFileSize;
                     break;
             }
             // Strictly greater: a file exactly MaxUploadFileSize bytes long is still transferred.

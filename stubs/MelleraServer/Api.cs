@@ -178,7 +178,9 @@ static class Api
         v4.MapPost(route, (Store s, Device d) => ClientJson(Store.Register(clients(s), licences(s), d)));
         v4.MapDelete(route + "/{id:guid}", (Store s, SyncEventHub hub, Guid id) =>
         {
-            // The space's sync clients hear of it through the hub; each checks whether the id is its own.
+            // The space's sync clients hear of it through the hub; each checks whether the id is its own. Registering
+            // needs a licence, which this stand-in never has, so no sync client is ever stored: the notice goes out for
+            // any id, and the answer still says whether a client was removed.
             if (route == "sync/clients")
                 hub.OnUnlink(s.SpaceId, id);
             return clients(s).Remove(id) ? Results.NoContent() : throw new ApiError(404, "Not Found");

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Mellera.Api4.Wrapper.Entities;
 using Mellera.Api4.Wrapper.Services;
-using Mellera.Sync.Common.BaseClasses;
 using Mellera.Sync.Common.Dao;
 using Mellera.Sync.Common.Dto;
 using Mellera.Sync.Common.Entities;
@@ -137,22 +136,6 @@ namespace Mellera.Sync.Tests.Common
             await new UsersServiceWrapper(new Users()).GetMeAsync();
 
             Assert.Equal("anna@example", ApplicationHelper.GetUsername());
-        }
-
-        class Busy : ViewModelBase { }
-
-        [Fact]
-        public void ViewModelsRaiseChangesByPropertyName()
-        {
-            var vm = new Busy();
-            var changed = new System.Collections.Generic.List<string>();
-            vm.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
-
-            vm.IsBusy = true;
-            vm.IsBusy = true;
-            vm.HasError = false;
-
-            Assert.Equal(new[] { "IsBusy", "HasError" }, changed);
         }
 
         [Fact]

@@ -208,17 +208,23 @@ namespace Mellera.Sync.Tests.Sync
         public void AFileOverTheMaximumUploadSizeIsAFailedSyncEvent()
         {
             var big = Local("big.bin");
-            LinkHome();
-            using (var file = File.Create(big))
+            var grown = Local("grown.txt");
+            var limit = Container.Resolve<ISyncClientsService>().GetPolicyAsync().Result.MaxUploadFileSize;
+            StartHome("grown.txt");
+            Sync(() =>
             {
                 // Sparse: only the size counts.
-                file.SetLength(Container.Resolve<ISyncClientsService>().GetPolicyAsync().Result.MaxUploadFileSize + 1);
-            }
-            Sync(m_SyncManager.Start);
+                using (var file = File.Create(big))
+                    file.SetLength(limit + 1);
+                using (var file = File.OpenWrite(grown))
+                    file.SetLength(limit + 1);
+            });
 
             Assert.Null(OnServer("big.bin"));
+            Assert.Equal("grown.txt", Content(OnServer("grown.txt")));
             var failed = Container.Resolve<ISyncEventDao>().GetAll().Result;
             Assert.Contains(failed, e => e.FullPath == big && e.Type == SyncEventType.UploadFailedFileSize && e.RootFolderId == m_HomeRoot.Id);
+            Assert.Contains(failed, e => e.FullPath == grown && e.Type == SyncEventType.UploadFailedFileSize);
         }
 
         [Fact]
