@@ -75,7 +75,9 @@ sealed class Alias
 
 sealed class Store
 {
-    public readonly Guid UserId = Guid.NewGuid(), AccountId = Guid.NewGuid(), SpaceId = Guid.NewGuid();
+    public readonly Guid UserId = Guid.NewGuid(), SpaceId = Guid.NewGuid();
+    // The program keeps both users/me's id and sync/info's accountId as its account id: one user, one account.
+    public Guid AccountId => UserId;
     public readonly string Username, Password;
     public readonly long Quota;
     // The account is an unpaid trial that ended yesterday until a test's call to /stub/subscription pays it.
