@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 
 namespace Mellera.Sync.Tests.Api4Wrapper
@@ -17,9 +18,9 @@ namespace Mellera.Sync.Tests.Api4Wrapper
         public const string User = "tester@example.com";
         public const string Password = "Secret-1";
 
-        private readonly Process m_Server;
+        private Process m_Server;
 
-        public Uri BaseUri { get; }
+        public Uri BaseUri { get; private set; }
 
         public ServerFixture()
         {
@@ -32,39 +33,47 @@ namespace Mellera.Sync.Tests.Api4Wrapper
                 throw new DirectoryNotFoundException("stubs/MelleraServer not found above " + bin.FullName);
             var dll = Path.Combine(root.FullName, "stubs", "MelleraServer", "bin", bin.Parent.Name, "net10.0", "MelleraServer.dll");
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            BaseUri = new Uri($"http://127.0.0.1:{port}/");
-
-            var dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
-            m_Server = Process.Start(new ProcessStartInfo(dotnet, $"\"{dll}\" --urls http://127.0.0.1:{port} --user {User} --password {Password}")
+            // A port found free may be taken before the server binds it: then the server exits and starts again on another.
+            var errors = new StringBuilder();
+            for (var start = 1; ; start++)
             {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            });
-            m_Server.OutputDataReceived += (s, e) => { };
-            m_Server.ErrorDataReceived += (s, e) => { };
-            m_Server.BeginOutputReadLine();
-            m_Server.BeginErrorReadLine();
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                BaseUri = new Uri($"http://127.0.0.1:{port}/");
 
-            // Ready once it answers at all (401 without a token).
-            using (var http = new HttpClient())
-            {
-                for (var attempt = 0; ; attempt++)
+                var dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
+                m_Server = Process.Start(new ProcessStartInfo(dotnet, $"\"{dll}\" --urls http://127.0.0.1:{port} --user {User} --password {Password}")
                 {
-                    try
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true
+                });
+                m_Server.OutputDataReceived += (s, e) => { };
+                m_Server.ErrorDataReceived += (s, e) => { lock (errors) errors.AppendLine(e.Data); };
+                m_Server.BeginOutputReadLine();
+                m_Server.BeginErrorReadLine();
+
+                // Ready once it answers at all (401 without a token); a loaded machine may take a while to start it.
+                using (var http = new HttpClient())
+                {
+                    for (var end = DateTime.Now.AddMinutes(2); DateTime.Now < end && !m_Server.HasExited; Thread.Sleep(200))
                     {
-                        http.GetAsync(new Uri(BaseUri, "v4/users/me")).Result.Dispose();
-                        break;
-                    }
-                    catch (Exception) when (attempt < 150 && !m_Server.HasExited)
-                    {
-                        Thread.Sleep(200);
+                        try
+                        {
+                            http.GetAsync(new Uri(BaseUri, "v4/users/me")).Result.Dispose();
+                            return;
+                        }
+                        catch (Exception)
+                        {
+                        }
                     }
                 }
+                if (!m_Server.HasExited)
+                    m_Server.Kill();
+                if (start == 3)
+                    throw new InvalidOperationException("The server stand-in did not start: " + errors);
             }
         }
 
