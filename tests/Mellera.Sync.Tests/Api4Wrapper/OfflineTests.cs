@@ -136,7 +136,7 @@ namespace Mellera.Sync.Tests.Api4Wrapper
             {
                 Content = new StringContent("{\"access_token\":\"a1\",\"refresh_token\":\"r1\",\"id_token\":\"i1\",\"expires_in\":60}", Encoding.UTF8, "application/json")
             };
-            var token = (await ProtocolResponse.FromHttpResponseAsync<TokenResponse>(reply)).ToTokenContainer();
+            var token = Mellera.Api4.Wrapper.Extensions.TokenResponseExtensions.ToTokenContainer(await ProtocolResponse.FromHttpResponseAsync<TokenResponse>(reply));
             await store.SaveAsync(token);
 
             var read = await ((ITokenStore)new FileTokenStore(path)).GetAsync();

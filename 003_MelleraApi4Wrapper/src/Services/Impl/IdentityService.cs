@@ -90,7 +90,7 @@ public class IdentityService : IIdentityService, IDisposable
             if (tokenResponse.Exception != null)
                 throw tokenResponse.Exception;
 
-            return tokenResponse.ToTokenContainer();
+            return Extensions.TokenResponseExtensions.ToTokenContainer(tokenResponse);
         }
     }
 
@@ -113,7 +113,7 @@ public class IdentityService : IIdentityService, IDisposable
 
             tokenResponse.EnsureSuccess();
 
-            await m_TokenStore.SaveAsync(tokenResponse.ToTokenContainer(), cancellationToken);
+            await m_TokenStore.SaveAsync(Extensions.TokenResponseExtensions.ToTokenContainer(tokenResponse), cancellationToken);
         }
     }
 
@@ -203,7 +203,7 @@ public class IdentityService : IIdentityService, IDisposable
 
                 tokenResponse.EnsureSuccess();
 
-                await m_TokenStore.SaveAsync(tokenResponse.ToTokenContainer());
+                await m_TokenStore.SaveAsync(Extensions.TokenResponseExtensions.ToTokenContainer(tokenResponse));
 
                 Logger.Debug($"Token refreshed.");
             }
