@@ -91,6 +91,8 @@ namespace Mellera.Sync.Tests.Common
             Assert.Equal(SyncEventType.LocalProviderFaildToNormalize, all[0].Type);
             Assert.Equal(SyncEventType.RemoteProviderLockedOnServer, all[2].Type);
             Assert.Equal(home, all[0].RootFolderId);
+            Assert.Equal(DateTimeKind.Local, all[0].Time.Kind);
+            Assert.Equal(now.ToString("yyyy-MM-dd HH:mm:ss"), all[0].Time.ToString("yyyy-MM-dd HH:mm:ss"));
             Assert.Equal(2, (await dao.GetAll(2)).Count());
 
             await dao.Delete(home);
@@ -114,7 +116,7 @@ namespace Mellera.Sync.Tests.Common
         }
 
         [Fact]
-        public async Task TransfersAreNewestFirstInUtcAndTrimmedToTheNewestFiveMillion()
+        public async Task TransfersAreNewestFirstInLocalTimeAndTrimmedToTheNewestFiveMillion()
         {
             var dao = Container.Resolve<ITransferEventDao>();
             var now = DateTime.Now;
@@ -124,8 +126,8 @@ namespace Mellera.Sync.Tests.Common
             var all = (await dao.GetAll(-1)).ToList();
             Assert.Equal(new[] { "/new", "/old" }, all.Select(t => t.FullPath));
             Assert.Equal(TransferEventType.RemoteMove, all[1].Type);
-            Assert.Equal(DateTimeKind.Utc, all[0].Time.Kind);
-            Assert.Equal(now.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss"), all[0].Time.ToString("yyyy-MM-dd HH:mm:ss"));
+            Assert.Equal(DateTimeKind.Local, all[0].Time.Kind);
+            Assert.Equal(now.ToString("yyyy-MM-dd HH:mm:ss"), all[0].Time.ToString("yyyy-MM-dd HH:mm:ss"));
             Assert.Single(await dao.GetAll(1));
 
             Sql("WITH RECURSIVE n(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM n LIMIT 4999999) " +

@@ -91,9 +91,8 @@ namespace Mellera.Sync.Common.Dao.Impl
 					{
 						int id = reader.GetInt32(0);
 						string localPath = reader.GetString(1);
-						// Time is stored as UTC text in Save and is parsed back here with the
-						// current culture, without converting to local time.
-						DateTime time = Convert.ToDateTime(reader.GetString(2));
+						// Time is stored as UTC text in Save and is read back as local time.
+						DateTime time = DateTime.Parse(reader.GetString(2), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
 						SyncEventType type = EnumHelper.ParseEnum<SyncEventType>(reader.GetString(3));
 						Guid rootFolderId = new Guid(reader.GetString(4));
 

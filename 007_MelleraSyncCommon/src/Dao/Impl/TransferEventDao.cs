@@ -35,9 +35,9 @@ namespace Mellera.Sync.Common.Dao.Impl
             {
                 Id = DaoHelper.GetValue<int>(reader, "Id");
                 FullPath = DaoHelper.GetValue<string>(reader, "FullPath");
-                // Time is written as UTC text, so the kind is restamped as Utc after reading;
-                // without it callers would treat the value as local or unspecified.
-                Time = DateTime.SpecifyKind(DaoHelper.GetValue<DateTime>(reader, "Time"), DateTimeKind.Utc);
+                // Time is written as UTC text, so the kind is restamped as Utc after reading and
+                // the value is then shown in local time.
+                Time = DateTime.SpecifyKind(DaoHelper.GetValue<DateTime>(reader, "Time"), DateTimeKind.Utc).ToLocalTime();
                 // Type is stored as the enum name, so renaming a TransferEventType member breaks
                 // parsing of rows already saved.
                 Type = EnumHelper.ParseEnum<TransferEventType>(DaoHelper.GetValue<string>(reader, "Type"));
