@@ -22,9 +22,8 @@ namespace Mellera.Sync.UI.Assemblers
                 var from = new System.Version(versionNode.Attributes["from"].Value);
                 var to = new System.Version(versionNode.Attributes["to"].Value);
 
-                // "//Setup" searches from the document root, not from this node, so every version
-                // receives the first Setup element in the document.
-                var setupNode = versionNode.SelectNodes("//Setup")[0];
+                // ".//Setup" searches below this node, so each version gets its own Setup element.
+                var setupNode = versionNode.SelectNodes(".//Setup")[0];
                 // Path.Combine joins with a backslash, so a URI base without a trailing "/" gets
                 // "\" before the file name.
                 var downloadUri = Path.Combine(versionNode.Attributes["downloaduri"].Value, setupNode.Attributes["name"].Value);

@@ -53,7 +53,7 @@ namespace Mellera.Sync.Tests.UI
         }
 
         [Fact]
-        public void OnlyANewerVersionForTheRunningOneIsDownloadedAndAnnounced()
+        public void OnlyANewerVersionForTheRunningOneIsDownloadedWithItsOwnSetupAndAnnounced()
         {
             SetAppSetting("UpdateManifestUrl", new Uri(m_Server.BaseUri, "Update/Version.xml").ToString());
             var current = ApplicationHelper.GetCurrentVersion();
@@ -109,7 +109,7 @@ namespace Mellera.Sync.Tests.UI
         {
             using (var http = new HttpClient())
             {
-                var url = new Uri(m_Server.BaseUri, $"stub/update?version={version}&from={from}&to={to}&name=Setup.exe");
+                var url = new Uri(m_Server.BaseUri, $"stub/update?version={version}&from={from}&to={to}&name=MelleraSync-{version}.exe");
                 http.PostAsync(url, new StringContent(setup)).Result.EnsureSuccessStatusCode();
             }
         }
