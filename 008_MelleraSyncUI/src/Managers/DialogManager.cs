@@ -178,6 +178,7 @@ namespace Mellera.Sync.UI.Managers
                         }
                         else if(dialog.Error != null)
                         {
+                            result = null;
                             Logger.Error(dialog.Error);
                             ShowErrorMessage(owner, dialog.Error);
                         }
@@ -234,6 +235,10 @@ namespace Mellera.Sync.UI.Managers
                 else if (exception is HttpRequestException)
                 {
                     this.ShowErrorMessage(owner, (HttpRequestException)exception);
+                }
+                else if (exception is UnSuccessfulSyncFolderDeleteInMoveSyncFolderOperationException)
+                {
+                    ShowErrorMessage(owner, ResourceHelper.ErrorMsg_AccountSettings_UnSuccessfulSyncFolderDeleteInMoveSyncFolderOperationException_Message);
                 }
                 else if(exception is OperationCanceledException)
                 {

@@ -1,7 +1,10 @@
+using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
+using Mellera.Sync.BaseResources;
 using Mellera.Sync.Common.BaseClasses;
 using Mellera.Sync.Common.Entities;
+using Mellera.Sync.Common.Helpers;
 using Mellera.Sync.Common.Ioc;
 using Mellera.Sync.UI.Managers;
 using Mellera.Sync.UI.Utils;
@@ -69,9 +72,17 @@ namespace Mellera.Sync.UI.UserControls
         {
             using (var dialog = new System.Windows.Forms.FolderBrowserDialog())
             {
-                dialog.SelectedPath = syncFolder.LocalPath;
+                // The sync manager adds the folder's name on disk to the chosen location, so the
+                // picker opens at the folder's parent.
+                dialog.SelectedPath = Path.GetDirectoryName(syncFolder.LocalPath);
                 if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
+                    var nameOnDisk = syncFolder.IsTeam ? ConfigurationHelper.TeamSyncFolderNameOnDisk : ConfigurationHelper.HomeSyncFolderNameOnDisk;
+                    if (Directory.Exists(Path.Combine(dialog.SelectedPath, nameOnDisk)))
+                    {
+                        MessageBox.Show(Owner, ResourceHelper.MessageBox_MoveSyncFolderConflictMessage, ResourceHelper.MessageBox_MoveSyncFolderConflictCaption, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
                     await ViewModel.MoveSyncFolderLocationImplementation(syncFolder, dialog.SelectedPath);
                     ViewModel.RefreshSyncFolders();
                 }
