@@ -122,15 +122,15 @@ namespace Mellera.OverlayDatabase
             {
                 command.CommandType = CommandType.Text;
                 command.CommandText = isDirectory ?
-                    "select count(*) from Overlays where Status = @Status and (Path like @Path2 or Path = @Path)" :
+                    "select count(*) from Overlays where Status = @Status and (Path like @Path2 escape '|' or Path = @Path)" :
                     "select count(*) from Overlays where Status = @Status and Path = @Path";
 
                 command.Parameters.Add("@Path", DbType.String).Value = path;
                 if (isDirectory)
                 {
                     // The backslash keeps siblings out: with path C:\a, pattern C:\a\% matches
-                    // C:\a\b but not C:\ab.
-                    command.Parameters.Add("@Path2", DbType.String).Value = string.Format(@"{0}\%", path);
+                    // C:\a\b but not C:\ab. A % or _ in the path itself is escaped with |, which no path holds.
+                    command.Parameters.Add("@Path2", DbType.String).Value = string.Format(@"{0}\%", path.Replace("%", "|%").Replace("_", "|_"));
                 }
                 command.Parameters.Add("@Status", DbType.Int32).Value = status;
 
