@@ -81,7 +81,9 @@ namespace Mellera.Sync.ShellExtensions
                 Log("CreateMenu()");
                 // Sets the culture before the resource lookup so the item text is localized.
                 ApplicationHelper.SetCulture("");
-                var shareMenuItem = new ToolStripMenuItem() { Text = ResourceHelper.Explorer_ContextMenu_Share, Image = new System.Drawing.Icon(ResourceHelper.SystrayIcon_ProgramIcon, new System.Drawing.Size(16, 16)).ToBitmap() };
+                var icon = new System.Drawing.Icon(ResourceHelper.SystrayIcon_ProgramIcon, new System.Drawing.Size(16, 16));
+                var shareMenuItem = new ToolStripMenuItem() { Text = ResourceHelper.Explorer_ContextMenu_Share, Image = icon.ToBitmap() };
+                icon.Dispose();
 
                 shareMenuItem.Click += ShareMenuItem_Click;
 
@@ -114,7 +116,16 @@ namespace Mellera.Sync.ShellExtensions
             var service = ChannelFactory<IExternalMessageService>.CreateChannel(new NetTcpBinding(), new EndpointAddress(ConfigurationHelper.ExternalCommunicationUrl));
             // Synchronous call to the desktop client over net.tcp; if the client is not running
             // this throws and the click handler only logs it.
-            service.Share(filePath);
+            try
+            {
+                service.Share(filePath);
+                ((ICommunicationObject)service).Close();
+            }
+            catch
+            {
+                ((ICommunicationObject)service).Abort();
+                throw;
+            }
 
             await Task.FromResult(0);
         }
