@@ -109,9 +109,8 @@ namespace Mellera.Sync.Common.BaseClasses
         }
 
         /// <summary>
-        /// Logs the error and raises ViewModelError, then ends by calling OnViewModelWorkCompleted,
-        /// which resets HasError to false. As a result, HasError is true only while the
-        /// ViewModelError handlers run.
+        /// Logs the error and raises ViewModelError, then ends by calling OnViewModelWorkCompleted.
+        /// HasError stays true until the next work, save or edit clears it.
         /// </summary>
         protected virtual void OnViewModelError(Exception ex)
         {
@@ -145,7 +144,6 @@ namespace Mellera.Sync.Common.BaseClasses
         protected virtual void OnViewModelWorkCompleted()
         {
             IsBusy = false;
-            HasError = false;
             if (ViewModelWorkCompleted != null)
             {
                 ViewModelWorkCompleted(this, EventArgs.Empty);

@@ -13,7 +13,8 @@ namespace Mellera.Sync.Common.Helpers
     /// </summary>
     public static class SupportFileHelper
     {
-        private static readonly string PASSWORD = "ZIP_PASSWORD_PLACEHOLDER";
+        // The installation's own password, from its app config; the code holds none.
+        private static string PASSWORD { get { return System.Configuration.ConfigurationManager.AppSettings["SupportFilePassword"]; } }
 
         public static Task<string> GenerateSupportFileToDesktopAsync(string fileName, bool usePassword)
         {
@@ -30,7 +31,7 @@ namespace Mellera.Sync.Common.Helpers
             {
                 if (usePassword)
                 {
-                    // One fixed password is shared by every support file.
+                    // Without a SupportFilePassword setting the file gets no password.
                     zip.Password = PASSWORD;
                 }
 
@@ -75,7 +76,7 @@ namespace Mellera.Sync.Common.Helpers
         /// </summary>
         private static string GetSystemInfo()
         {
-            var process = new Process
+            using (var process = new Process
             {
                 EnableRaisingEvents = false,
                 StartInfo = {
@@ -84,9 +85,11 @@ namespace Mellera.Sync.Common.Helpers
                     UseShellExecute = false,
                     CreateNoWindow = true
                 }
-            };
-            process.Start();
-            return process.StandardOutput.ReadToEnd();
+            })
+            {
+                process.Start();
+                return process.StandardOutput.ReadToEnd();
+            }
         }
 
         /// <summary>

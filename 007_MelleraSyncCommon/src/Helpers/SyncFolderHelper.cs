@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Transactions;
 using Mellera.Sync.Common.Dao;
@@ -7,8 +8,8 @@ using Mellera.Sync.Common.Ioc;
 namespace Mellera.Sync.Common.Helpers
 {
     /// <summary>
-    /// Matches the sync folder whose LocalPath occurs in the path, preferring the longest match so
-    /// nested folders win over their parents.
+    /// Matches the sync folder whose LocalPath is the path or a folder above it, preferring the
+    /// longest match so nested folders win over their parents.
     /// </summary>
     public static class SyncFolderHelper
     {
@@ -18,10 +19,10 @@ namespace Mellera.Sync.Common.Helpers
             var syncFolderDao = Container.Instance.Resolve<ISyncFolderDao>();
             using (var trans = new TransactionScope())
             {
-                // Contains is a case-sensitive substring test, so a path differing only in letter
-                // case finds nothing.
+                // A case-sensitive prefix test that ends at a separator, so a path differing only in
+                // letter case finds nothing and a sibling folder whose name starts alike is not inside.
                 syncFolder = syncFolderDao.GetAll()
-                                          .Where(s => path.Contains(s.LocalPath))
+                                          .Where(s => path == s.LocalPath || path.StartsWith(s.LocalPath.TrimEnd('\\', '/') + "\\", StringComparison.Ordinal) || path.StartsWith(s.LocalPath.TrimEnd('\\', '/') + "/", StringComparison.Ordinal))
                                           .OrderByDescending(s => s.LocalPath.Length)
                                           .FirstOrDefault();
 

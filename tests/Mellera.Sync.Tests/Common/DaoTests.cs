@@ -74,6 +74,8 @@ namespace Mellera.Sync.Tests.Common
             Assert.Equal(inner.LocalReplicaId, SyncFolderHelper.GetSyncFolderFromFilePath("/sync/Mellera/Common/a.txt").LocalReplicaId);
             Assert.False(SyncFolderHelper.GetSyncFolderFromFilePath("/sync/Mellera/b.txt").IsTeam);
             Assert.Null(SyncFolderHelper.GetSyncFolderFromFilePath("/elsewhere/c.txt"));
+            Assert.Null(SyncFolderHelper.GetSyncFolderFromFilePath("/sync/Mellera2/d.txt"));
+            Assert.Null(SyncFolderHelper.GetSyncFolderFromFilePath("/copy/sync/Mellera/e.txt"));
         }
 
         [Fact]

@@ -82,6 +82,16 @@ namespace Mellera.Sync.Tests.UI
         }
 
         [Fact]
+        public void AFailedCommandLeavesTheErrorShown()
+        {
+            // The fake settings service answers no web addresses, so opening the account page fails.
+            m_ViewModel.ManageAccountImplementation().Wait();
+
+            Assert.True(m_ViewModel.HasError);
+            Assert.False(m_ViewModel.IsBusy);
+        }
+
+        [Fact]
         public void SyncErrorsChooseTheStateAndNotifyOnEntering()
         {
             var notifications = Bus.Receive(m_Bus.OnNotification);
