@@ -30,8 +30,8 @@ static class Api
         v4.MapGet("settings/subscription", (Store s) => new { isTrial = !s.Paid, expires = s.Expires });
 
         v4.MapGet("files/{id:guid}", (Store s, Guid id) => FileJson(s, s.Get(id)));
-        v4.MapGet("files", (Store s, HttpRequest r, string path) =>
-            r.Query.ContainsKey("pageSize") ? Contents(s, s.Find(path), r) : FileJson(s, s.Find(path)));
+        v4.MapGet("files", (Store s, string path) => FileJson(s, s.Find(path)));
+        v4.MapGet("files/contents", (Store s, HttpRequest r, string path) => Contents(s, s.Find(path), r));
         v4.MapGet("files/{id:guid}/contents", (Store s, HttpRequest r, Guid id) => Contents(s, s.Get(id), r));
         v4.MapPost("files", (Store s, Meta m) => FileJson(s, s.CreateFolder(m)));
         v4.MapDelete("files/{id:guid}", (Store s, Guid id) =>

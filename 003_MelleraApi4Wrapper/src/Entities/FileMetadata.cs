@@ -10,20 +10,27 @@ namespace Mellera.Api4.Wrapper.Entities
 
         [JsonPropertyName("id")]
         public Guid Id { get; set; }
-        [JsonPropertyName("fileName")]
+        [JsonIgnore]
         public string FileName
         {
             get
             {
                 return _FileName;
             }
-            // Every assigned name is URL-encoded, including names coming from JSON, so "a b.txt"
-            // is stored and returned as "a+b.txt". Assigning an already encoded name encodes it
-            // again.
             set
             {
-                _FileName = WebUtility.UrlEncode(value);
+                _FileName = value;
             }
+        }
+        /// <summary>
+        /// The name as the upload sends it, URL-encoded ("a b.txt" goes as "a+b.txt"); a reply's
+        /// name is kept as the service returns it.
+        /// </summary>
+        [JsonPropertyName("fileName")]
+        public string EncodedFileName
+        {
+            get { return WebUtility.UrlEncode(_FileName); }
+            set { _FileName = value; }
         }
         [JsonPropertyName("parentId")]
         public Guid ParentId { get; set; }
@@ -37,11 +44,8 @@ namespace Mellera.Api4.Wrapper.Entities
         public DateTime Accessed { get; set; }
         [JsonPropertyName("attributes")]
         public short Attributes { get; set; } = 0;
-        /// <summary>
-        /// Flags has only a getter, so deserialisation never sets it and it always stays 0.
-        /// </summary>
         [JsonPropertyName("flags")] 
-        public short Flags { get; } = 0;
+        public short Flags { get; set; } = 0;
         [JsonPropertyName("lockId")]
         public string LockID { get; set; }
     }

@@ -60,6 +60,10 @@ namespace Mellera.Sync.Tests.Api4Wrapper
             var file = await JsonConvertHelper.DeserializeObjectAsync<SGPathFile>("{\"id\":\"" + dir + "\",\"name\":\"Home\",\"md5\":\"" + md5 + "\",\"path\":\"/Home\"}");
             Assert.Equal(md5, file.Md5);
             Assert.Equal("/Home", file.Path);
+
+            var metadata = await JsonConvertHelper.DeserializeObjectAsync<FileMetadata>("{\"fileName\":\"a b.txt\",\"flags\":4}");
+            Assert.Equal("a b.txt", metadata.FileName);
+            Assert.Equal(4, metadata.Flags);
         }
 
         [Theory]
@@ -123,6 +127,19 @@ namespace Mellera.Sync.Tests.Api4Wrapper
             await files.DeletePathAsync(id);
             await files.GetFileAsync(id);
             Assert.Equal(3, inner.Gets);
+
+            // Entries by path and the listings go too, with a delete, a move and a new folder.
+            await files.GetFileAsync("/a");
+            await files.GetFolderContent("/");
+            await files.DeletePathAsync(id);
+            await files.GetFileAsync("/a");
+            await files.GetFolderContent("/");
+            await files.MovePathAsync(id, Guid.NewGuid(), "b");
+            await files.GetFolderContent("/");
+            await files.CreateFolderAsync(new FolderMetadata());
+            await files.GetFolderContent("/");
+            Assert.Equal(5, inner.Gets);
+            Assert.Equal(4, inner.Listings);
         }
 
         [Fact]
@@ -153,7 +170,7 @@ namespace Mellera.Sync.Tests.Api4Wrapper
 
         class CountingFilesService : IFilesService
         {
-            public int Gets;
+            public int Gets, Listings;
 
             public Task<SGPathFile> GetFileAsync(Guid id, CancellationToken cancellationToken = default)
             {
@@ -161,13 +178,17 @@ namespace Mellera.Sync.Tests.Api4Wrapper
                 return Task.FromResult(new SGPathFile { Id = id });
             }
 
-            public Task<SGPathFile> GetFileAsync(string path, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+            public Task<SGPathFile> GetFileAsync(string path, CancellationToken cancellationToken = default) => GetFileAsync(Guid.Empty, cancellationToken);
             public Task DeletePathAsync(Guid id, CancellationToken cancellationToken = default) => Task.CompletedTask;
             public Task DeletePathAsync(Guid id, int version, CancellationToken cancellationToken = default) => Task.CompletedTask;
             public Task MovePathAsync(Guid id, Guid parentId, string name, MoveMode mode = MoveMode.None, CancellationToken cancellationToken = default) => Task.CompletedTask;
-            public Task<SGPathFile> CreateFolderAsync(FolderMetadata metadata, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+            public Task<SGPathFile> CreateFolderAsync(FolderMetadata metadata, CancellationToken cancellationToken = default) => Task.FromResult(new SGPathFile());
             public Task<IEnumerable<SGFile>> GetFolderContent(Guid id, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-            public Task<IEnumerable<SGFile>> GetFolderContent(string path, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+            public Task<IEnumerable<SGFile>> GetFolderContent(string path, CancellationToken cancellationToken = default)
+            {
+                Listings++;
+                return Task.FromResult<IEnumerable<SGFile>>(new SGFile[0]);
+            }
             public void Abort() { }
         }
     }

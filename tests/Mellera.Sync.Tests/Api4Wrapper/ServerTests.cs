@@ -36,6 +36,7 @@ namespace Mellera.Sync.Tests.Api4Wrapper
             Assert.Null(await s.Identity.GetIdentityTokenAsync());
             var refused = await Assert.ThrowsAsync<ApiException>(() => s.Identity.AuthenticateAsync(ServerFixture.User, "wrong"));
             Assert.Equal(StatusCode.Unauthorized, refused.StatusCode);
+            Assert.Equal(StatusCode.Unauthorized, (await Assert.ThrowsAsync<ApiException>(() => s.Identity.GetIdentityTokenAsync("unknown"))).StatusCode);
             Assert.Null(await s.Identity.GetAccessTokenAsync());
 
             await s.Identity.AuthenticateAsync(ServerFixture.User, ServerFixture.Password);
@@ -65,6 +66,9 @@ namespace Mellera.Sync.Tests.Api4Wrapper
                 authorize = new AuthorizeResponse("?" + string.Join("&", Inputs(page).Select(p => p.Key + "=" + p.Value)));
             }
             Assert.Equal("random_state", authorize.State);
+            // The wrapper's own authorize URL carries a new state each time.
+            Assert.NotEqual(new AuthorizeResponse(s.Identity.CreateAuthorizeUrl(RedirectUri, ServerFixture.User)).State,
+                new AuthorizeResponse(s.Identity.CreateAuthorizeUrl(RedirectUri, ServerFixture.User)).State);
 
             await s.Identity.AuthenticateAuthorizationCodeAsync(authorize.Code, RedirectUri);
 

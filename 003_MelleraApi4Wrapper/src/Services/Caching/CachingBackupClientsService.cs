@@ -54,9 +54,7 @@ namespace Mellera.Api4.Wrapper.Services.Caching
             // shared between accounts.
             return await this.m_BackupPolicyCache.GetAsync(@"backupPolicy", async () =>
             {
-                // The cancellation token is not passed to the inner call, so cancelling does not
-                // stop a cache-miss fetch.
-                return await this.m_Inner.GetPolicyAsync();
+                return await this.m_Inner.GetPolicyAsync(cancellationToken);
             });
         }
 

@@ -60,29 +60,35 @@ namespace Mellera.Api4.Wrapper.Services.Caching
 
         public async Task DeletePathAsync(Guid id, CancellationToken cancelationToken)
         {
-            // The cache entry is removed only after the service delete completes, so a failed
-            // delete leaves it cached.
+            // The caches are cleared only after the service delete completes, so a failed delete
+            // leaves them. Entries keyed by path and the listings are not known by id, so all go.
             await m_Inner.DeletePathAsync(id, cancelationToken);
-            await m_FileCache.RemoveAsync(id.ToString());
+            await m_FileCache.ClearAsync();
+            await m_FilesCache.ClearAsync();
         }
 
         public async Task DeletePathAsync(Guid id, int version, CancellationToken cancelationToken)
         {
             await m_Inner.DeletePathAsync(id, version, cancelationToken);
-            await m_FileCache.RemoveAsync(id.ToString());
+            await m_FileCache.ClearAsync();
+            await m_FilesCache.ClearAsync();
         }
 
         public async Task MovePathAsync(Guid id, Guid parentId, string name, MoveMode mode, CancellationToken cancelationToken)
         {
             await m_Inner.MovePathAsync(id, parentId, name, mode, cancelationToken);
-            // A move changes the entry, so the id-keyed copy is dropped once the move succeeds.
-            await m_FileCache.RemoveAsync(id.ToString());
+            // A move changes the entry, its old path and both folders' listings, so the caches are
+            // cleared once the move succeeds.
+            await m_FileCache.ClearAsync();
+            await m_FilesCache.ClearAsync();
         }
 
-        public Task<SGPathFile> CreateFolderAsync(FolderMetadata metadata, CancellationToken cancelationToken = new CancellationToken())
+        public async Task<SGPathFile> CreateFolderAsync(FolderMetadata metadata, CancellationToken cancelationToken = new CancellationToken())
         {
-            // Creation is forwarded uncached.
-            return m_Inner.CreateFolderAsync(metadata, cancelationToken);
+            // Creation is forwarded uncached; it changes the parent's listing.
+            var folder = await m_Inner.CreateFolderAsync(metadata, cancelationToken);
+            await m_FilesCache.ClearAsync();
+            return folder;
         }
 
         public async Task<IEnumerable<SGFile>> GetFolderContent(Guid id, CancellationToken cancelationToken)

@@ -55,11 +55,9 @@ namespace Mellera.Api4.Wrapper.Services.Caching
 
         public async Task<SyncInfo> GetInfoAsync(CancellationToken cancellationToken)
         {
-            // The token is not passed through, so the inner request runs with its default token
-            // even when the caller cancels.
             return await this.m_SyncInfoCache.GetAsync(@"syncInfo", async () =>
             {
-                return await this.m_Inner.GetInfoAsync();
+                return await this.m_Inner.GetInfoAsync(cancellationToken);
             });
         }
 
@@ -69,7 +67,7 @@ namespace Mellera.Api4.Wrapper.Services.Caching
             // account.
             return await this.m_SyncPolicyCache.GetAsync(@"syncPolicy", async () =>
             {
-                return await m_Inner.GetPolicyAsync();
+                return await m_Inner.GetPolicyAsync(cancellationToken);
             });
         }
 

@@ -51,8 +51,11 @@ namespace Mellera.Api4.Wrapper.Services.Impl
 
         public Task ClearAsync()
         {
-            // Trim(100) asks the cache to evict all of its entries.
-            cache.Trim(100);
+            // Trim does not promise to evict every entry, so each one is removed.
+            foreach (var item in cache)
+            {
+                cache.Remove(item.Key);
+            }
 
             return Task.FromResult(0);
         }

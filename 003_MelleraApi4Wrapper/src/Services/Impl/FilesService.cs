@@ -59,11 +59,11 @@ namespace Mellera.Api4.Wrapper.Services.Impl
         }
 
         /// <summary>
-        /// The version is not sent; the request deletes by id only.
+        /// Version 0 deletes the whole item; another version deletes only that version.
         /// </summary>
         public async Task DeletePathAsync(Guid id, int version, CancellationToken cancellationToken)
         {
-            var response = await DeleteAsync($"v4/files/{id}", cancellationToken);
+            var response = await DeleteAsync(version == 0 ? $"v4/files/{id}" : $"v4/files/{id}?version={version}", cancellationToken);
             response.EnsureSuccess(m_ExceptionMapper);
         }
 
@@ -112,7 +112,7 @@ namespace Mellera.Api4.Wrapper.Services.Impl
             var pageSize = 5000;
 
             // Same listing query as the id overload, addressed by a URL-safe path instead.
-            var response = await GetAsync($"v4/files?path={path.MakeUrlSafe()}&pageIndex={pageIndex}&pageSize={pageSize}&sortExpression={sortExpression}&filter={FileFilter.All}&includeHidden={true}&includeParent={false}", cancellationToken);
+            var response = await GetAsync($"v4/files/contents?path={path.MakeUrlSafe()}&pageIndex={pageIndex}&pageSize={pageSize}&sortExpression={sortExpression}&filter={FileFilter.All}&includeHidden={true}&includeParent={false}", cancellationToken);
             response.EnsureSuccess(m_ExceptionMapper);
 
             var content = await response.Content.ReadAsStringAsync();

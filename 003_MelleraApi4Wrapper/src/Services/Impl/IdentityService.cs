@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
+using IdentityModel;
 using IdentityModel.Client;
 using log4net;
 using Mellera.Api4.Wrapper.Configuration;
@@ -58,8 +59,8 @@ public class IdentityService : IIdentityService, IDisposable
                 responseType: "code",
                 scope: m_Client.Scope,
                 redirectUri: redirectUri,
-                state: "random_state",
-                nonce: "random_nonce",
+                state: CryptoRandom.CreateUniqueId(),
+                nonce: CryptoRandom.CreateUniqueId(),
                 loginHint: username,
                 prompt: "login",
                 responseMode: "query");
@@ -85,7 +86,7 @@ public class IdentityService : IIdentityService, IDisposable
                 RedirectUri = redirectUri
             }, cancellationToken);
 
-            tokenResponse.HttpResponse.EnsureSuccessStatusCode();
+            tokenResponse.HttpResponse?.EnsureSuccessStatusCode();
 
             if (tokenResponse.Exception != null)
                 throw tokenResponse.Exception;
@@ -161,6 +162,8 @@ public class IdentityService : IIdentityService, IDisposable
 
             if (userInfoResponse.Exception != null)
                 throw userInfoResponse.Exception;
+
+            userInfoResponse.EnsureSuccess();
 
             return await JsonConvertHelper.DeserializeObjectAsync<IdentityToken>(userInfoResponse.Raw, cancellationToken);
         }

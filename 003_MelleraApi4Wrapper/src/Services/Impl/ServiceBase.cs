@@ -24,6 +24,7 @@ public abstract class ServiceBase : IServiceBase, IDisposable
     private readonly ServiceOptions m_Options;
 
     private HttpClient m_HttpClient;
+    private readonly object m_HttpClientLock = new object();
 
     /// <summary>
     /// Gets the client used for sending requests.
@@ -31,15 +32,18 @@ public abstract class ServiceBase : IServiceBase, IDisposable
     private HttpClient Client {
         get
         {
-            if (m_HttpClient == null && m_Options.BaseUri != null)
+            lock (m_HttpClientLock)
             {
-                m_HttpClient = new HttpClient(new HttpBearerTokenHandler(m_TokenStore, new DynamicHeaderHandler(m_Options.AdditionalHeaders, new HttpClientHandler())))
+                if (m_HttpClient == null && m_Options.BaseUri != null)
                 {
-                    BaseAddress = m_Options.BaseUri
-                };
+                    m_HttpClient = new HttpClient(new HttpBearerTokenHandler(m_TokenStore, new DynamicHeaderHandler(m_Options.AdditionalHeaders, new HttpClientHandler())))
+                    {
+                        BaseAddress = m_Options.BaseUri
+                    };
 
-                m_HttpClient.DefaultRequestHeaders.UserAgent.ParseAdd(m_Options.UserAgent.ToString());
-                m_HttpClient.Timeout = new TimeSpan(0,5,0);
+                    m_HttpClient.DefaultRequestHeaders.UserAgent.ParseAdd(m_Options.UserAgent.ToString());
+                    m_HttpClient.Timeout = new TimeSpan(0,5,0);
+                }
             }
             return m_HttpClient;
         }
@@ -203,7 +207,7 @@ public abstract class ServiceBase : IServiceBase, IDisposable
     /// <returns>Response from API.</returns>
     protected async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
-        var resp = await Client.SendAsync(request);
+        var resp = await Client.SendAsync(request, cancellationToken);
         if (resp.StatusCode == HttpStatusCode.Unauthorized && await HasRefreshToken(cancellationToken))
         {
             // If there is a refresh token lets try x and see if our access token has actually expired..
@@ -214,7 +218,7 @@ public abstract class ServiceBase : IServiceBase, IDisposable
             var retry = new HttpRequestMessage(request.Method, request.RequestUri) { Content = request.Content };
             foreach (var header in request.Headers)
                 retry.Headers.TryAddWithoutValidation(header.Key, header.Value);
-            resp = await Client.SendAsync(retry);
+            resp = await Client.SendAsync(retry, cancellationToken);
         }
         return resp;
     }

@@ -39,9 +39,9 @@ namespace Mellera.Api4.Wrapper.Services.Impl
         public async Task<long> GetResumableStatusAsync(Uri uploadUri, CancellationToken cancellationToken)
         {
             var content = new StringContent(string.Empty);
-            // A Content-Range with only a total length and no byte range makes this a status query
-            // rather than a data chunk.
-            content.Headers.ContentRange = new ContentRangeHeaderValue(123);
+            // A Content-Range with neither byte range nor total length, "bytes */*", makes this a
+            // status query rather than a data chunk.
+            content.Headers.TryAddWithoutValidation("Content-Range", "bytes */*");
             var response = await PostAsync(uploadUri.AbsoluteUri, content, cancellationToken);
             // 204 No Content also counts as success here, since the server can answer a status
             // query with it.
@@ -57,7 +57,7 @@ namespace Mellera.Api4.Wrapper.Services.Impl
             streamContent.Headers.ContentType = new MediaTypeHeaderValue(MimeMapper.GetMime(metadata.FileName));
             var form = new MultipartFormDataContent();
             form.Add(new StringContent(metadataContent, Encoding.UTF8, "application/json"), "metadata");
-            form.Add(streamContent, "file", metadata.FileName);
+            form.Add(streamContent, "file", metadata.EncodedFileName);
 
             var response = await PostAsync("v4/upload", form, cancellationToken);
             response.EnsureSuccess(m_ExceptionMapper);
