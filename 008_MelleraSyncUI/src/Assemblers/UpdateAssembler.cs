@@ -24,9 +24,8 @@ namespace Mellera.Sync.UI.Assemblers
 
                 // ".//Setup" searches below this node, so each version gets its own Setup element.
                 var setupNode = versionNode.SelectNodes(".//Setup")[0];
-                // Path.Combine joins with a backslash, so a URI base without a trailing "/" gets
-                // "\" before the file name.
-                var downloadUri = Path.Combine(versionNode.Attributes["downloaduri"].Value, setupNode.Attributes["name"].Value);
+                // Joined as a URL: one "/" between the base and the file name.
+                var downloadUri = versionNode.Attributes["downloaduri"].Value.TrimEnd('/') + "/" + setupNode.Attributes["name"].Value;
 
                 versions.Add(new UpdateVersion(version, from, to, downloadUri));
             }

@@ -23,7 +23,9 @@ namespace Mellera.Sync.UI.Converters
         {
             // GetHbitmap allocates a GDI handle that WPF does not own. It must be freed below
             // after the copy is made, or the GDI handle count grows on every call.
-            IntPtr bitmapData = icon.ToBitmap().GetHbitmap();
+            var bitmap = icon.ToBitmap();
+            IntPtr bitmapData = bitmap.GetHbitmap();
+            bitmap.Dispose();
             ImageSource imageSource = Imaging.CreateBitmapSourceFromHBitmap(bitmapData, IntPtr.Zero,
                 Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
 

@@ -73,9 +73,7 @@ namespace Mellera.Sync.UI.Converters
             }
             catch (Exception ex)
             {
-                // A null value throws here inside the catch block, because value.ToString() is
-                // called on it.
-                Logger.Error(String.Format("Colud not convert event type of type [{0}].", value.ToString()), ex);
+                Logger.Error(String.Format("Colud not convert event type of type [{0}].", value?.ToString()), ex);
             }
             return computedString;
         }

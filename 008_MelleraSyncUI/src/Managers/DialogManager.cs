@@ -145,16 +145,18 @@ namespace Mellera.Sync.UI.Managers
                         dialog.Owner = owner;
 
                         // The redirect here must equal the one passed to Start below, or the
-                        // dialog cannot match the redirect that carries the code.
+                        // dialog cannot match the redirect that carries the code. The state is
+                        // new for each request, and the dialog takes only a reply that carries it.
+                        var state = IdentityModel.CryptoRandom.CreateUniqueId();
                         var url =
                             IdentityModel.Client.RequestUrlExtensions.CreateAuthorizeUrl(new IdentityModel.Client.RequestUrl(ConfigurationHelper.Hostname + "connect/authorize"),
                                 "winsync", "code", "api4 openid api4.settings offline_access",
                                 "oob://localhost/mellera.webview.sync",
-                                "random_state", "random_nonce",
+                                state, IdentityModel.CryptoRandom.CreateUniqueId(),
                                 username, null, "login", "form_post");
 
                         dialog.Show();
-                        dialog.Start(new Uri(url), new Uri("oob://localhost/mellera.webview.sync"));
+                        dialog.Start(new Uri(url), new Uri("oob://localhost/mellera.webview.sync"), state);
                         result = await dialog.Result.Task;
 
                         // Signing in to a different account than the one stored locally needs a

@@ -33,9 +33,17 @@ namespace Mellera.Sync.UI.UserControls
         {
             if (!this.IsInDesignTime())
             {
-                // Runs on every DataContext change and never detaches from the old view model, so
-                // a second change would attach a second pair of handlers to the new one.
-                AttachEvents();
+                // Runs on every DataContext change: the old view model loses its handlers, the new
+                // one, if any, gets them.
+                if (e.OldValue is GeneralSettingsViewModel old)
+                {
+                    old.ViewModelError -= ViewModel_ViewModelError;
+                    old.ViewModelCreated -= ViewModel_ViewModelCreated;
+                }
+                if (ViewModel != null)
+                {
+                    AttachEvents();
+                }
             }
         }
         // -----------------------------

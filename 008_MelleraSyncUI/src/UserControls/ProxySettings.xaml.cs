@@ -34,8 +34,17 @@ namespace Mellera.Sync.UI.UserControls
         {
             if (!this.IsInDesignTime())
             {
-                // Runs on every DataContext change and never detaches from the old view model.
-                AttachEvents();
+                // Runs on every DataContext change: the old view model and the password box lose
+                // their handlers before the new view model, if any, attaches them again.
+                if (e.OldValue is ProxySettingsViewModel old)
+                {
+                    old.ViewModelError -= ViewModel_ViewModelError;
+                }
+                passwordBox.Loaded -= passwordBox_Loaded;
+                if (ViewModel != null)
+                {
+                    AttachEvents();
+                }
             }
         }
         // -----------------------------

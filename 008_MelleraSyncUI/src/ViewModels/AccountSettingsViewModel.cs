@@ -333,7 +333,7 @@ namespace Mellera.Sync.UI.ViewModels
             {
                 if(m_ViewModel == null) return false;
                 // The command parameter must be a defined SyncFolderType value.
-                if (!Enum.IsDefined(typeof(SyncFolderType), parameter))
+                if (parameter == null || !Enum.IsDefined(typeof(SyncFolderType), parameter))
                     return false;
 
                 return true;
@@ -382,7 +382,7 @@ namespace Mellera.Sync.UI.ViewModels
             {
                 if (m_ViewModel == null) return false;
                 // Same parameter rule as MoveSyncFolderCommand.
-                if (!Enum.IsDefined(typeof(SyncFolderType), parameter))
+                if (parameter == null || !Enum.IsDefined(typeof(SyncFolderType), parameter))
                     return false;
 
                 return true;

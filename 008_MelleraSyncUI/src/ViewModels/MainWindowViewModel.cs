@@ -369,11 +369,15 @@ namespace Mellera.Sync.UI.ViewModels
             }
             catch (Exception ex)
             {
+                // An engine exception goes to the state once, below; any other goes now.
                 if (ex is SyncEngineException)
                 {
                     seex = (SyncEngineException)ex;
                 }
-                this.CurrentState.OnSyncError(seex);
+                else
+                {
+                    this.CurrentState.OnSyncError(ex);
+                }
                 this.OnViewModelError(ex);
             }
             if (null != seex)

@@ -40,6 +40,8 @@ namespace Mellera.Sync.UI.Views
 
         private Uri _callbackUri;
 
+        private string _state;
+
         public TaskCompletionSource<bool> Result = new TaskCompletionSource<bool>();
 
         public Login()
@@ -63,9 +65,10 @@ namespace Mellera.Sync.UI.Views
             this.Closing += this.LoginWebView_Closing;
         }
 
-        public void Start(Uri startUri, Uri callbackUri)
+        public void Start(Uri startUri, Uri callbackUri, string state)
         {
             _callbackUri = callbackUri;
+            _state = state;
             webView.Navigate(startUri);
         }
 
@@ -110,6 +113,12 @@ namespace Mellera.Sync.UI.Views
                     // on failure.
                     this.Visibility = Visibility.Hidden;
 
+                    // A reply without the state of this request's URL is not the answer to it.
+                    if (authorizeResponse.State != _state)
+                    {
+                        throw new InvalidOperationException("The sign-in reply does not carry the state of its request.");
+                    }
+
                     code = authorizeResponse.Code;
 
                     await AuthenticateCodeAsync(code, _callbackUri.AbsoluteUri, cancellationToken);
@@ -130,7 +139,7 @@ namespace Mellera.Sync.UI.Views
 
         private async Task AuthenticateCodeAsync(string code, string redirectUri, CancellationToken cancellationToken)
         {
-            using (var tx = new TransactionScope())
+            using (var tx = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
             {
                 ApplicationHelper.SetIsResourceOwnerFlow(false);
 

@@ -139,8 +139,15 @@ namespace Mellera.Sync.UI.Views
             if (DialogResult != true)
             {
                 // The unlink runs after the window has closed, inside an async void handler, so no
-                // caller waits for it or sees its failure.
-                await ViewModel.SyncManager.UnlinkAsync();
+                // caller waits for it; a failure is logged.
+                try
+                {
+                    await ViewModel.SyncManager.UnlinkAsync();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex);
+                }
             }
         }
     }

@@ -56,6 +56,7 @@ namespace Mellera.Sync.Tests.UI
         {
             Assert.Equal(ResourceHelper.TransferEventTypeText_RemoteMove, Convert(new SyncTransferEventTypeToStringConverter(), StoredTransferType.RemoteMove));
             Assert.Equal(string.Empty, Convert(new SyncTransferEventTypeToStringConverter(), (StoredTransferType)42));
+            Assert.Equal(string.Empty, Convert(new SyncTransferEventTypeToStringConverter(), null));
 
             Assert.Equal(true, Convert(new WizardStepIsLastStepToBooleanConverter(), SetupWizardViewModel.WizardStep.Summary));
             Assert.Equal(false, Convert(new WizardStepIsLastStepToBooleanConverter(), SetupWizardViewModel.WizardStep.SelectiveSyncCommon));
