@@ -239,10 +239,10 @@ namespace Mellera.Sync
 
                     foreach (var entry in Directory.EnumerateFileSystemEntries(message.SyncSetting.LocalPath, "*.*", SearchOption.AllDirectories))
                     {
-                        // The relative path drops the root plus one separator character. This
-                        // assumes LocalPath has no trailing separator: for "C:\Sync" and the entry
-                        // "C:\Sync\a\b.txt" it gives "a\b.txt".
-                        var path = entry.Substring(message.SyncSetting.LocalPath.Length + 1);
+                        // The relative path drops the root plus one separator character, the root
+                        // taken without a trailing separator: for "C:\Sync" or "C:\Sync\" and the
+                        // entry "C:\Sync\a\b.txt" it gives "a\b.txt".
+                        var path = entry.Substring(message.SyncSetting.LocalPath.TrimEnd('\\', '/').Length + 1);
                         var name = Path.GetFileName(entry);
 
                         // Exclusion is checked before the synced list, so an excluded entry is

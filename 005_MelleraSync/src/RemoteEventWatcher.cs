@@ -316,28 +316,29 @@ namespace Mellera.Sync
         }
 
         /// <summary>
-        /// The finalizer performs the same cleanup as Dispose, including a blocking UnSubscribe
-        /// call to the server.
+        /// The finalizer makes no call to the server, which could block the finalizer thread: it
+        /// neither unsubscribes nor stops the connection.
         /// </summary>
         ~RemoteEventWatcher()
         {
-            Cleanup();
+            Cleanup(false);
         }
 
         /// <summary>
         /// Unsubscribes before disposing the connection, because the call needs a live proxy. Any
         /// error is swallowed so that Dispose and finalization never throw.
         /// </summary>
-        void Cleanup()
+        void Cleanup(bool disposing = true)
         {
             try
             {
-                this.Unsubscribe();
+                if (disposing)
+                    this.Unsubscribe();
 
                 if (this.m_Fiber != null)
                     m_Fiber.Dispose();
 
-                if (m_Connection != null)
+                if (disposing && m_Connection != null)
                 {
                     m_Connection.Dispose();
                 }

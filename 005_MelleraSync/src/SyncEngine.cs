@@ -75,14 +75,16 @@ namespace Mellera.Sync
         /// </summary>
         public void Abort()
         {
-            if (m_IsSyncing && m_Orchestrator != null)
+            // A local copy, as the session's finally block may clear the field meanwhile.
+            var orchestrator = m_Orchestrator;
+            if (m_IsSyncing && orchestrator != null)
             {
-                if (m_Orchestrator.State == SyncOrchestratorState.Downloading ||
-                    m_Orchestrator.State == SyncOrchestratorState.Uploading ||
-                    m_Orchestrator.State == SyncOrchestratorState.UploadingAndDownloading)
+                if (orchestrator.State == SyncOrchestratorState.Downloading ||
+                    orchestrator.State == SyncOrchestratorState.Uploading ||
+                    orchestrator.State == SyncOrchestratorState.UploadingAndDownloading)
                 {
                     logger.Debug("SyncManager aborting...");
-                    m_Orchestrator.Cancel();
+                    orchestrator.Cancel();
                     m_SyncAborted = true;
                     m_ManualResetEvent.WaitOne();
                     m_SyncAborted = false;

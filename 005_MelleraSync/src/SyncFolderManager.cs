@@ -142,10 +142,11 @@ namespace Mellera.Sync
             var syncEngineException = e.Error;
             if (syncEngineException != null)
             {
-                // ConstraintError is retried at most 3 times, but MetadataCorrupted is retried
-                // without limit. Neither counter is ever reset, so the limit covers this
-                // instance's whole lifetime, not one sync.
-                if ((syncEngineException.StatusCode == StatusCode.ConstraintError && m_ConstraintErrorCounter < 3) || syncEngineException.StatusCode == StatusCode.MetadataCorrupted)
+                // ConstraintError and MetadataCorrupted are retried at most 3 times together, so
+                // metadata that cannot be deleted does not restart the sync for ever. Neither
+                // counter is ever reset, so the limit covers this instance's whole lifetime, not
+                // one sync.
+                if ((syncEngineException.StatusCode == StatusCode.ConstraintError || syncEngineException.StatusCode == StatusCode.MetadataCorrupted) && m_ConstraintErrorCounter < 3)
                 {
                     logger.Warn("Constraint error detected, remove metadata files and try again", syncEngineException);
                     m_ConstraintErrorCounter++;
@@ -358,12 +359,13 @@ namespace Mellera.Sync
 
         private void FileSystemWatcher_Error(object sender, ErrorEventArgs e)
         {
-            // On overflow the buffer is set to 8192 bytes and a warning is logged. Events lost in
-            // the overflow do not trigger a sync here.
+            // On overflow the buffer grows from its default 8192 bytes to 64 KB, a warning is
+            // logged and a sync is asked for, which picks up the changes whose events were lost.
             if (e.GetException().GetType() == typeof(InternalBufferOverflowException))
             {
-                m_FileSystemWatcher.InternalBufferSize = 8192;
+                m_FileSystemWatcher.InternalBufferSize = 65536;
                 logger.Warn("File watcher overflow", e.GetException());
+                m_SyncEngine.Sync(m_SyncSetting);
             }
         }
 
@@ -557,8 +559,11 @@ namespace Mellera.Sync
 
         public static void Start()
         {
-            // Incremented outside the lock, unlike the decrement in Stop.
-            startCounter++;
+            // Under the lock, like the decrement in Stop, so two starts at once both count.
+            lock (lockObj)
+            {
+                startCounter++;
+            }
         }
 
         public static void Stop(IMessageBus bus, SyncEngineException ex)

@@ -414,16 +414,26 @@ namespace Mellera.Sync
                         {
                             throw new SyncEngineException(StatusCode.AccountHasExpired, StatusCode.AccountHasExpired.ToString());
                         }
-                        foreach (var syncFolder in syncFolders)
+                        try
                         {
-                            // This runs before each manager is created, so a deleted local folder
-                            // starts from fresh metadata.
-                            ValidateOrRepairLocalFolder(syncFolder);
-                            m_SyncFolderManagers.Add(new SyncFolderManager(CreateSetting(syncFolder, licensId, licenseName), syncFolder.IsTeam, m_Bus));
-                        }
+                            foreach (var syncFolder in syncFolders)
+                            {
+                                // This runs before each manager is created, so a deleted local folder
+                                // starts from fresh metadata.
+                                ValidateOrRepairLocalFolder(syncFolder);
+                                m_SyncFolderManagers.Add(new SyncFolderManager(CreateSetting(syncFolder, licensId, licenseName), syncFolder.IsTeam, m_Bus));
+                            }
 
-                        SetLocalPaths(syncFolders);
-                        m_SyncFolderManagers.ForEach(sf => sf.Start());
+                            SetLocalPaths(syncFolders);
+                            m_SyncFolderManagers.ForEach(sf => sf.Start());
+                        }
+                        catch
+                        {
+                            // A start that fails part way keeps no manager, so the next start
+                            // is not taken for one already made.
+                            StopImplementation();
+                            throw;
+                        }
 
                         tx.Complete();
                     }
@@ -743,6 +753,8 @@ namespace Mellera.Sync
                 //Clean Up.
                 StopImplementation();
                 m_SyncFolderManagers.ForEach(f => f.Dispose());
+                SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
+                m_Fiber?.Dispose();
             }
             catch
             {

@@ -293,6 +293,23 @@ namespace Mellera.Sync.Tests.Sync
         }
 
         [Fact]
+        public void AStartThatFailsPartWayKeepsNoManagerSoTheNextStartSyncs()
+        {
+            LinkHome("p.txt");
+            // The team folder, stored after the home folder, cannot be made while its parent is a file.
+            var blocker = Path.Combine(m_Dir, "blocker");
+            File.WriteAllText(blocker, "");
+            Container.Resolve<ISyncFolderDao>().Save(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Path.Combine(blocker, "Team"), true);
+
+            m_SyncManager.Start();
+            Until(() => Messages<SyncEndedMessage>().Any());
+            File.Delete(blocker);
+            m_SyncManager.Start();
+
+            Until(() => OnServer("p.txt") != null);
+        }
+
+        [Fact]
         public void ACorruptMetadataFileIsDroppedAndTheSyncRunsAgain()
         {
             StartHome("c1.txt");
