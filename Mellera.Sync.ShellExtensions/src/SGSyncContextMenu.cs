@@ -134,7 +134,7 @@ namespace Mellera.Sync.ShellExtensions
         {
             // A missing key or value yields default(int), 0, so the menu stays hidden until Enable
             // is set to 1.
-            return GetRegistryKey<int>(RegistryKey_OverlayRoot, RegistryValueName_Enable) == 1;
+            return GetRegistryValue<int>(RegistryKey_OverlayRoot, RegistryValueName_Enable) == 1;
         }
 
         private static string GetSyncFolderPathFromFilePath(string targetFile)
@@ -142,7 +142,7 @@ namespace Mellera.Sync.ShellExtensions
             // The value holds several sync roots joined by ';'. An empty segment would match every
             // path through StartsWith, so the value must not contain a leading, trailing or
             // doubled ';'.
-            var syncFolderPaths = GetRegistryKey<string>(RegistryKey_OverlayRoot, RegistryValueName_LocalPath).Split(';');
+            var syncFolderPaths = GetRegistryValue<string>(RegistryKey_OverlayRoot, RegistryValueName_LocalPath).Split(';');
             foreach (var syncPath in syncFolderPaths)
             {
                 // The path must be the root or continue after it with a separator, so a sibling
@@ -157,13 +157,13 @@ namespace Mellera.Sync.ShellExtensions
             return null;
         }
 
-        private static T GetRegistryKey<T>(string registerRoot, string key)
+        private static T GetRegistryValue<T>(string keyName, string valueName)
         {
             T retValue = default(T);
-            var rk = Registry.CurrentUser.OpenSubKey(registerRoot);
+            var rk = Registry.CurrentUser.OpenSubKey(keyName);
             if (rk != null)
             {
-                var value = rk.GetValue(key);
+                var value = rk.GetValue(valueName);
 
                 if (value != null)
                     retValue = (T)Convert.ChangeType(value, typeof(T));
