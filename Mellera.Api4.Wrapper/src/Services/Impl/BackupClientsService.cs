@@ -90,8 +90,8 @@ namespace Mellera.Api4.Wrapper.Services.Impl
             // Policy errors go through the plain EnsureSuccess rather than the client mapper.
             response.EnsureSuccess();
 
-            var contentStream = await response.Content.ReadAsStringAsync();
-            return await JsonConvertHelper.DeserializeObjectAsync<BackupPolicy>(contentStream, cancellationToken);
+            var content = await response.Content.ReadAsStringAsync();
+            return await JsonConvertHelper.DeserializeObjectAsync<BackupPolicy>(content, cancellationToken);
         }
     }
 }

@@ -42,13 +42,13 @@ namespace Mellera.Api4.Wrapper.Services.Impl
 
         public async Task<Stream> GetFileAsync(Guid id, int version, long offset, int length, CancellationToken cancellationToken)
         {
-            var url = new HttpRequestMessage(HttpMethod.Get, $"v4/download/files/{id}?version={version}&stream={false}");
+            var request = new HttpRequestMessage(HttpMethod.Get, $"v4/download/files/{id}?version={version}&stream={false}");
             // The HTTP Range end is inclusive, so offset 100 with length 50 requests bytes
             // 100-149. A length of zero or less gives an end below the start.
-            url.Headers.Range = new RangeHeaderValue(offset, offset + length - 1);
+            request.Headers.Range = new RangeHeaderValue(offset, offset + length - 1);
 
             // SendAsync is not given a completion option here, unlike the whole-file overloads.
-            var response = await SendAsync(url, cancellationToken);
+            var response = await SendAsync(request, cancellationToken);
             response.EnsureSuccessStatusCode();
 
             return await response.Content.ReadAsStreamAsync();

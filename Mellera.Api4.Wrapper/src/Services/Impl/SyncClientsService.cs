@@ -38,8 +38,8 @@ public class SyncClientsService : ServiceBase, ISyncClientsService
     /// <param name="cancellationToken">Cancellation token</param>
     public async Task DeleteClientAsync(Guid id, CancellationToken cancellationToken)
     {
-        var request = await DeleteAsync($"v4/sync/clients/{id}", cancellationToken);
-        request.EnsureSuccess(m_ClientExceptionMapper);
+        var response = await DeleteAsync($"v4/sync/clients/{id}", cancellationToken);
+        response.EnsureSuccess(m_ClientExceptionMapper);
     }
 
     /// <summary>

@@ -67,9 +67,9 @@ namespace Mellera.Api4.Wrapper.Exceptions.Mappers.Impl
                 case HttpStatusCode.PaymentRequired:
                     return new ApiException(message, StatusCode.LockedDueToPayment);
 
-                // These codes have no named HttpStatusCode member, so they are cast from int: 423
+                // HttpStatusCode has no member for these, so CustomHttpStatusCodes names them: 423
                 // is Locked and 507 is Insufficient Storage.
-                case (HttpStatusCode)423:
+                case CustomHttpStatusCodes.Locked:
                     return new ApiException(message, StatusCode.FileLocked);
 
                 // The literal 0 converts implicitly to the enum; like the identity mapper, it
@@ -77,7 +77,7 @@ namespace Mellera.Api4.Wrapper.Exceptions.Mappers.Impl
                 case 0:
                     return new ApiException(message, StatusCode.ConnectionError);
 
-                case (HttpStatusCode)507:
+                case CustomHttpStatusCodes.InsufficientStorage:
                     return new ApiException(message, StatusCode.InsufficientStorage);
 
                 default:
