@@ -223,7 +223,7 @@ namespace Mellera.Sync
         private void RefreshOverlays(RefreshOverlaysMessage message)
         {
             var stopwatch = Stopwatch.StartNew();
-            var syncSetting = message.SyncSetting.LocalReplicaId.ToString();
+            var appId = message.SyncSetting.LocalReplicaId.ToString();
 
             try
             {
@@ -235,7 +235,7 @@ namespace Mellera.Sync
                     this.m_DataManager.Open();
                     // All rows for this replica are cleared first, so after the loop the table
                     // holds only what this scan found.
-                    this.m_DataManager.Remove(syncSetting);
+                    this.m_DataManager.Remove(appId);
 
                     foreach (var entry in Directory.EnumerateFileSystemEntries(message.SyncSetting.LocalPath, "*.*", SearchOption.AllDirectories))
                     {
@@ -251,11 +251,11 @@ namespace Mellera.Sync
                         if (PatternMatcher.HasPath(message.SyncSetting.ExcludedFolders, path)
                             || PatternMatcher.StrictMatchPattern(message.SyncSetting.ExcludedFiles, name))
                         {
-                            this.m_DataManager.Add(syncSetting, entry, (int)OverlayStatus.Ignored);
+                            this.m_DataManager.Add(appId, entry, (int)OverlayStatus.Ignored);
                         }
                         else if (message.Paths.Contains(path))
                         {
-                            this.m_DataManager.Add(syncSetting, entry, (int)OverlayStatus.Nornal);
+                            this.m_DataManager.Add(appId, entry, (int)OverlayStatus.Nornal);
                         }
                     }
 

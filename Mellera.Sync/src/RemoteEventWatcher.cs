@@ -120,7 +120,7 @@ namespace Mellera.Sync
 
                         var info = Task.Run(async () => await this.m_SyncClientsService.GetInfoAsync()).Result;
 
-                        string subscriptionId = info.SyncNotificationUrl;
+                        string syncNotificationUrl = info.SyncNotificationUrl;
 
                         this.m_SpaceId = info.SpaceId;
                         this.m_ClientId = ApplicationHelper.GetLicenseId();
@@ -130,7 +130,7 @@ namespace Mellera.Sync
                         // connection so events are not attached twice.
                         if (m_Connection == null)
                         {
-                            this.m_Connection = new HubConnection(FixUrl(subscriptionId));
+                            this.m_Connection = new HubConnection(FixUrl(syncNotificationUrl));
                             this.m_Connection.Closed += Connection_Closed;
                             this.m_Connection.Reconnecting += Connection_Reconnecting;
                             this.m_Connection.Reconnected += Connection_Reconnected;
@@ -159,7 +159,7 @@ namespace Mellera.Sync
         {
             if (url.EndsWith("/", StringComparison.Ordinal))
                 url = url.Remove(url.Length - 1);
-            return url = url + "2";
+            return url + "2";
         }
 
         void SetupListeners()
@@ -216,7 +216,6 @@ namespace Mellera.Sync
         {
             try
             {
-                var ignore = m_ClientId;
                 // Only an unlink for this device's license id raises OnUnlink. Notices about other
                 // clients are ignored.
                 if (client.ClientId == m_ClientId.ToString())

@@ -30,7 +30,7 @@ namespace Mellera.Sync
         /// Chunk size in bytes, 5,000,000 (decimal, not 5 MiB); a 12,000,000-byte file uploads as
         /// chunks at offsets 0, 5,000,000 and 10,000,000.
         /// </summary>
-        private const int CHUNK_SIZE = (int)(5 * 1000 * 1000);
+        private const int CHUNK_SIZE = 5 * 1000 * 1000;
 
         private readonly CancellationTokenSource m_CancellationTokenSource =
                 new CancellationTokenSource();
@@ -336,7 +336,7 @@ namespace Mellera.Sync
                                 {
                                     ParentId = parent,
                                     Name = part,
-                                    Attributes = 16
+                                    Attributes = (short)FileAttributes.Directory
                                 };
 
                                 var rcvFolder = await m_FileService.CreateFolderAsync(newFolder);
