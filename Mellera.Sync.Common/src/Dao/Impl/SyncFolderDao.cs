@@ -18,7 +18,7 @@ namespace Mellera.Sync.Common.Dao.Impl
 		/// </summary>
 		public IEnumerable<ISyncFolder> GetAll()
 		{
-			var folders = (List<SyncFolder>)null;
+			List<SyncFolder> folders = null;
 
 			using (var command = ConnectionManager.GetConnection().CreateCommand())
 			{

@@ -111,8 +111,7 @@ namespace Mellera.Sync.Common.Dao.Impl
                 {
                     while (await reader.ReadAsync(cancellationToken))
                     {
-                        ITransferEventItem syncEvent = new TransferEventItem(reader);
-                        result.Add(syncEvent);
+                        result.Add(new TransferEventItem(reader));
                     }
                     reader.Close();
                 }
