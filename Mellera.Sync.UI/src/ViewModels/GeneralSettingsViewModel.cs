@@ -1,14 +1,14 @@
 using Mellera.Sync.BaseResources;
 using Mellera.Sync.Common.BaseClasses;
 using Mellera.Sync.Common.Helpers;
-using Mellera.Sync.Common.Logging;
+using Common.Logging;
 using Mellera.Sync.Interfaces;
 using Mellera.Sync.UI.Utils;
 using System;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using Mellera.Api4.Wrapper.Services;
-using LogManager = Mellera.Sync.Common.Logging.LogManager;
+using LogManager = Common.Logging.LogManager;
 
 namespace Mellera.Sync.UI.ViewModels
 {
