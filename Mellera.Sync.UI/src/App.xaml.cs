@@ -531,22 +531,22 @@ namespace Mellera.Sync.UI
             var logDir = new DirectoryInfo(ApplicationHelper.GetLocalAppDataDirectory());
             if (logDir.Exists)
             {
-                var sizeToLargeFiles = logDir.GetFiles("*.log").ToList();
+                var logFiles = logDir.GetFiles("*.log").ToList();
                 // First get rid of the other file otherwise the current file creation time changes.
-                if (sizeToLargeFiles.Count > 0)
-                    sizeToLargeFiles.RemoveAt(0);
+                if (logFiles.Count > 0)
+                    logFiles.RemoveAt(0);
                 // Example with files a to f in the listed order: a is dropped from the list, and
                 // the reversed list is f,e,d,c,b. Then f, e and d are kept, and c and b are
                 // deleted.
-                sizeToLargeFiles.Reverse();
+                logFiles.Reverse();
 
                 // After reversing, remove the 3 newest files from the list so they are not deleted
                 for (var i = 0; i < 3; i++)
                 {
-                    if (sizeToLargeFiles.Count > 0)
-                        sizeToLargeFiles.RemoveAt(0);
+                    if (logFiles.Count > 0)
+                        logFiles.RemoveAt(0);
                 }
-                sizeToLargeFiles.ForEach(f => f.Delete());
+                logFiles.ForEach(f => f.Delete());
             }
         }
 

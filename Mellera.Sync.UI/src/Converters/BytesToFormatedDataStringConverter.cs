@@ -47,7 +47,7 @@ namespace Mellera.Sync.UI.Converters
             var unitName = Enum.GetName(typeof(UnitType), unitInd);
             var stringSizeInBytes = "";
             // Bytes, KB and MB show whole numbers. GB and above show one decimal.
-            if(unitInd < 3)
+            if(unitInd < (int)UnitType.GB)
             {
                 stringSizeInBytes = string.Format(Thread.CurrentThread.CurrentUICulture, "{0:0}", sizeInBytes);
             }

@@ -24,26 +24,26 @@ namespace Mellera.Sync.UI.Converters
         /// <returns>An object</returns>
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            Uri computedString = null;
+            Uri iconUri = null;
             // Starting deliberately shares the offline icon. The three failure states share the
             // error icon.
             if (value is Starting)
-                computedString = ResourceHelper.SystrayIconUri_Offline;
+                iconUri = ResourceHelper.SystrayIconUri_Offline;
             else if (value is Ready)
-                computedString = ResourceHelper.SystrayIconUri_Online;
+                iconUri = ResourceHelper.SystrayIconUri_Online;
             else if (value is Syncing)
-                computedString = ResourceHelper.SystrayIconUri_Working;
+                iconUri = ResourceHelper.SystrayIconUri_Working;
             else if (value is Offline)
-                computedString = ResourceHelper.SystrayIconUri_Offline;
+                iconUri = ResourceHelper.SystrayIconUri_Offline;
             else if (value is InsufficientStorage)
-                computedString = ResourceHelper.SystrayIconUri_Error;
+                iconUri = ResourceHelper.SystrayIconUri_Error;
             else if (value is TrialEnded)
-                computedString = ResourceHelper.SystrayIconUri_Error;
+                iconUri = ResourceHelper.SystrayIconUri_Error;
             else if (value is Error)
-                computedString = ResourceHelper.SystrayIconUri_Error;
-            else computedString = ResourceHelper.SystrayIconUri_Offline;
+                iconUri = ResourceHelper.SystrayIconUri_Error;
+            else iconUri = ResourceHelper.SystrayIconUri_Offline;
 
-            return computedString;
+            return iconUri;
         }
 
         /// <summary>

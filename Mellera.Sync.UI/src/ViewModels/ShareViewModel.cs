@@ -456,7 +456,7 @@ namespace Mellera.Sync.UI.ViewModels
             }
         }
 
-        private void GoToShareImplementationAsync()
+        private void GoToShareImplementation()
         {
             try
             {
@@ -657,7 +657,7 @@ namespace Mellera.Sync.UI.ViewModels
 
             public void Execute(object parameter)
             {
-                this.m_ViewModel.GoToShareImplementationAsync();
+                this.m_ViewModel.GoToShareImplementation();
             }
         }
         #endregion

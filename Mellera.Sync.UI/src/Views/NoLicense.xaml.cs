@@ -25,12 +25,12 @@ namespace Mellera.Sync.UI.Views
             InitializeComponent();
         }
 
-        public NoLicense(NoLicenseViewModel loginViewModel, Managers.IDialogManager dialogManager)
+        public NoLicense(NoLicenseViewModel noLicenseViewModel, Managers.IDialogManager dialogManager)
             : this()
         {
             // DataContext must be set before AttachEvents, because ViewModel casts DataContext and
             // would be null here otherwise.
-            this.DataContext = loginViewModel;
+            this.DataContext = noLicenseViewModel;
             this.m_DialogManager = dialogManager;
             AttachEvents();
         }

@@ -52,7 +52,7 @@ namespace Mellera.Sync.Tests.Api4Wrapper
         public async Task SignInByCodeTakesTheCodeFromTheFormPostPage()
         {
             var s = new Session(m_Server);
-            // The URL and the reading of the form_post page as 008's DialogManager and Login window do it.
+            // The URL and the reading of the form_post page as Mellera.Sync.UI's DialogManager and Login window do it.
             var url = new RequestUrl(new Uri(m_Server.BaseUri, "connect/authorize").AbsoluteUri).CreateAuthorizeUrl("winsync", "code",
                 "api4 openid api4.settings offline_access", RedirectUri, "random_state", "random_nonce", ServerFixture.User, prompt: "login", responseMode: "form_post");
             AuthorizeResponse authorize;
